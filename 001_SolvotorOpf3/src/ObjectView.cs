@@ -1,0 +1,361 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+
+namespace Solvotor.Opf3
+{
+    /// <summary>
+    /// ObjectView stellt eine gefilterte oder sortierte View
+    /// auf einen ObjectSet zur Verfügung.
+    /// </summary>   
+    /// <typeparam name="T">Typ des Objekts</typeparam>
+    public sealed partial class ObjectView<T> : 
+        IList<T>,            
+        IList,
+        IRaiseItemChangedEvents,
+        ICancelAddNew,
+        IBindingListView
+    {
+        #region Private Members
+        
+        /// <summary>
+        /// The view registers with this set's ObjectViewManager. Changes to the set reach the view
+        /// through NotifyListChanged, whose NewIndex values are positions in the set.
+        /// </summary>
+        private ObjectSet<T> _objectSet;
+
+        /// <summary>
+        /// _innerList keeps the set's order, so a set index from a change event can be turned into
+        /// an item. _list is what the view exposes and sorts.
+        /// </summary>
+        private List<T> _innerList;
+        private List<T> _list;
+
+        private ListSortDescriptionCollection _listSortDescription;
+
+        /// <summary>
+        /// -1 means there is no pending AddNew item, so CancelNew does nothing.
+        /// </summary>
+        private int _addNewPos = -1;
+        private bool _sorted = false;
+        private string _sort = String.Empty;
+
+        #endregion
+
+        #region Constructor
+
+        /// <summary>
+        /// Erstellt eine neue Instanz von <see cref="ObjectView{T}"/> Klasse.
+        /// </summary>
+        /// <param name="objectSet">ObjectSet auf den die View gemacht werden soll!</param>
+        public ObjectView(ObjectSet<T> objectSet)
+        {
+            ObjectSet = objectSet;
+        }
+
+        #endregion
+
+        #region Change Object's View
+
+        /// <summary>
+        /// Both lists start as copies of the set in set order. Sorting later reorders only _list.
+        /// </summary>
+        private void CreateObjectViewData(ObjectSet<T> objectSet)
+        {
+            _innerList = new List<T>(objectSet);
+            _list = new List<T>(objectSet);
+        }
+
+        internal void NotifyListChanged(object sender, ListChangedEventArgs e)
+        {
+            ((ICancelAddNew)this).EndNew(_addNewPos);
+
+            // Each case updates both lists before the event is forwarded, so ListChanged handlers
+            // already see the updated view.
+            switch (e.ListChangedType)
+            {
+                case ListChangedType.ItemAdded: //Ein Item wurde ADDED
+                    ItemAdded(e);
+                    break;
+                case ListChangedType.ItemMoved: //Ein Item wurde MOVED
+                    ItemMoved(e);
+                    break;
+                case ListChangedType.ItemDeleted: //Ein Item wurde DELETED
+                    ItemDeleted(e);
+                    break;
+                case ListChangedType.Reset:
+                    Reset();
+                    break;
+                case ListChangedType.ItemChanged:
+                    // An ItemChanged for an item that is not in _list is dropped and raises no
+                    // ListChanged.
+                    if (!ItemChanged(e))
+                        return;
+                    break;
+                default:
+                    // Other change types, such as property descriptor changes, throw rather than
+                    // leave the two lists out of step.
+                    throw new NotSupportedException("Not supported! Please, add the case to the ObjectView<T>.");
+            }
+
+            // The set's event args are forwarded as they are. After a sort, NewIndex may differ
+            // from the item's position in this view.
+            OnListChanged(e);
+        }
+
+        private bool ItemChanged(ListChangedEventArgs e)
+        {
+            // NewIndex is a set position, so the item is taken from _innerList, which shares the
+            // set's order.
+            T item = _innerList[e.NewIndex];
+
+            return _list.Contains(item);
+        }
+
+        private void ItemDeleted(ListChangedEventArgs e)
+        {
+            // The item is read before RemoveAt so it can still be removed from _list, whose order
+            // may differ.
+            var item = _innerList[e.NewIndex];
+
+            _innerList.RemoveAt(e.NewIndex);
+            _list.Remove(item);
+        }
+
+        private void ItemMoved(ListChangedEventArgs e)
+        {
+            var item = _innerList[e.NewIndex];
+
+            _innerList.RemoveAt(e.NewIndex);
+            _innerList.Insert(e.NewIndex, ObjectSet[e.NewIndex]);
+
+            // A move only changes an item's position in the set. An item that is not in _list
+            // needs nothing further.
+            var oldIndex = _list.IndexOf(item);
+
+            if (oldIndex == -1) //Objekt NICHT in der gefilterten Liste
+                return;
+
+            _list.RemoveAt(oldIndex);
+            _list.Insert(oldIndex, item);
+        }
+
+        private void ItemAdded(ListChangedEventArgs e)
+        {
+            // The new item is appended to both lists. A sorted view is not re-sorted here, so it
+            // stays at the end until Sort is set again.
+            T item = _objectSet[e.NewIndex];
+
+            _list.Add(item);
+            _innerList.Add(item);
+        }
+
+        #endregion
+
+        #region Find, FindAll, FindLast, FindIndex, Exists
+
+        /// <summary>
+        /// Guckt ob das Item im Set existiert.
+        /// </summary>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public bool Exists(Predicate<T> match)
+        {
+            return _list.Exists(match);
+        }
+
+        /// <summary>
+        /// Liefert das erste Objekt.
+        /// </summary>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public T Find(Predicate<T> match)
+        {
+            return _list.Find(match);
+        }
+
+        /// <summary>
+        /// Liefert alle Objekte die übereinstimmen.
+        /// </summary>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public ObjectView<T> FindAll(Predicate<T> match)
+        {
+            // The result is a new view on a new ObjectSet, registered with that set, not this one.
+            // Matches come in this view's current order.
+            return new ObjectView<T>(new ObjectSet<T>(_list.FindAll(match)));
+        }
+
+        /// <summary>
+        /// Liefert die Position des ersten Objekts.
+        /// </summary>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public int FindIndex(Predicate<T> match)
+        {
+            return _list.FindIndex(match);
+        }
+
+        /// <summary>
+        /// Liefert die Position des ersten Objekts.
+        /// </summary>
+        /// <param name="startIndex">Start index.</param>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public int FindIndex(int startIndex, Predicate<T> match)
+        {
+            return _list.FindIndex(startIndex, match);
+        }
+
+        /// <summary>
+        /// Liefert die Position des ersten Objekts.
+        /// </summary>
+        /// <param name="startIndex">Start index.</param>
+        /// <param name="count">Number of objects checked.</param>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public int FindIndex(int startIndex, int count, Predicate<T> match)
+        {
+            return _list.FindIndex(startIndex, count, match);
+        }
+
+        /// <summary>
+        /// Liefert das letzte Objekt.
+        /// </summary>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public T FindLast(Predicate<T> match)
+        {
+            return _list.FindLast(match);
+        }
+
+        /// <summary>
+        /// Liefert die Position des letzten Objekts.
+        /// </summary>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public int FindLastIndex(Predicate<T> match)
+        {
+            return _list.FindLastIndex(match);
+        }
+
+        /// <summary>
+        /// Liefert die Position des letzten Objekts.
+        /// </summary>
+        /// <param name="startIndex">Start index.</param>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public int FindLastIndex(int startIndex, Predicate<T> match)
+        {
+            return _list.FindLastIndex(startIndex, match);
+        }
+
+        /// <summary>
+        /// Liefert die Position des letzten Objekts.
+        /// </summary>
+        /// <param name="startIndex">Start index.</param>
+        /// <param name="count">Number of objects checked.</param>
+        /// <param name="match">Predicate object.</param>
+        /// <returns></returns>
+        public int FindLastIndex(int startIndex, int count, Predicate<T> match)
+        {
+            return _list.FindLastIndex(startIndex, count, match);
+        }
+
+        #endregion
+
+        #region ObjectSet / Apply Filter / Remove Filter
+        
+        /// <summary>
+        /// Liefert oder setzt den ObjectSet, auf dem die View basiert.
+        /// </summary>
+        public ObjectSet<T> ObjectSet
+        {
+            get
+            {
+                return _objectSet;
+            }
+            set
+            {
+                if (value == null)
+                    throw new ArgumentNullException("value");
+
+                Initialize(value);
+            }
+        }
+
+        private void Initialize(ObjectSet<T> value)
+        {
+            // Unregister from the previous set first, so the old set stops notifying this view.
+            UnRegisterViewInManager();
+
+            _objectSet = value;
+            _objectSet.ObjectViewManager.RegisterView(this);
+
+            // Rebuilding from the new set also drops any sort.
+            Reset();
+        }
+        
+        private void UnRegisterViewInManager()
+        {
+            if (_objectSet != null)
+            {
+                _objectSet.ObjectViewManager.UnRegisterView(this);
+            }
+        }
+                
+        /// <summary>
+        /// Die View wird zurückgesetzt.
+        /// </summary>
+        public void Reset()
+        {
+            ((IBindingList)this).RemoveSort();
+            ((IBindingListView)this).RemoveFilter();
+
+            // The sort is cleared before the lists are rebuilt, so the rebuilt _list is in set
+            // order and IsSorted is false. This method raises no ListChanged itself.
+            CreateObjectViewData(_objectSet);
+        }
+        #endregion
+
+        #region ToObjectSet
+        /// <summary>
+        /// Projiziert die Objecte auf ein neues ObjectSet.
+        /// </summary>
+        /// <returns></returns>
+        public ObjectSet<T> ToObjectSet()
+        {
+            // The new set holds the items in the view's current sort order.
+            return new ObjectSet<T>(_list);
+        }
+        #endregion
+
+        #region Indexer
+        /// <summary>
+        /// Liefert das Objekt an der angegebenen Position.
+        /// </summary>
+        public T this[int index]
+        {
+            get
+            {
+                // Read-only here. Setting through IList<T> always throws.
+                return ((IList<T>)this)[index];
+            }
+        }
+        #endregion
+
+        #region ToString()
+        /// <summary>
+        /// Returns a string that represents the current object.
+        /// </summary>
+        /// <returns>A string that represents the current object.</returns>
+        public override string ToString()
+        {
+            return string.Format("{0}, Count = {1}",
+                base.ToString(),
+                this.Count);
+        }
+        #endregion
+    }
+}
