@@ -12,6 +12,20 @@ namespace Solvotor.Opf3
         /// Null until set. GetObjectContext throws NotSupportedException while no policy is set.
         /// </summary>
         private ObjectContextFactoryPolicyBase _policy;
+        private static readonly ObjectContextFactory _current = new ObjectContextFactory();
+        #endregion
+
+        #region Current
+        /// <summary>
+        /// Gets the one factory of the process.
+        /// </summary>
+        public static ObjectContextFactory Current
+        {
+            get
+            {
+                return _current;
+            }
+        }
         #endregion
 
         #region Constructor

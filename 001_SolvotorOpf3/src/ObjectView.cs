@@ -125,9 +125,9 @@ namespace Solvotor.Opf3
 
         private void ItemMoved(ListChangedEventArgs e)
         {
-            var item = _innerList[e.NewIndex];
+            var item = _innerList[e.OldIndex];
 
-            _innerList.RemoveAt(e.NewIndex);
+            _innerList.RemoveAt(e.OldIndex);
             _innerList.Insert(e.NewIndex, ObjectSet[e.NewIndex]);
 
             // A move only changes an item's position in the set. An item that is not in _list

@@ -18,8 +18,7 @@ namespace Solvotor.Opf3
         {
             ((ICollection<T>)this).Add((T)value);
 
-            // ICollection<T>.Add ends in a throw on every path, so this method does not return
-            // normally.
+            // ICollection<T>.Add returns only for null, after AddNew added the new item.
             return this.Count - 1;
         }
 
@@ -182,6 +181,7 @@ namespace Solvotor.Opf3
             if (item == null)
             {
                 ((IBindingList)this).AddNew();
+                return;
             }
 
             // Additions go through the ObjectSet. This view creates items only through AddNew.

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Linq.Expressions;
+using Expression = System.Linq.Expressions.Expression;
 using System.Collections.Generic;
 using Solvotor.Opf3;
 using Solvotor.Opf3.Query;
@@ -63,7 +64,7 @@ namespace Solvotor.Opf3
 			// builder sees the call shape a LINQ provider would see.
 			query.Expressions.Where.Add(
 				Expression.Call(
-					(MethodInfo)MethodInfo.GetCurrentMethod().MakeGenericMethod(typeof(TSource)),
+					((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource)),
 					Expression.Constant(source),
 					Expression.Quote(predicate)
 				)
@@ -82,7 +83,7 @@ namespace Solvotor.Opf3
 			orderBy.Add(
 				new OrderByExpression(
 					Expression.Call(
-						(MethodInfo)MethodInfo.GetCurrentMethod().MakeGenericMethod(typeof(TSource), typeof(TKey)),
+						((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TKey)),
 						Expression.Constant(source),
 						Expression.Quote(keySelector)
 					),
@@ -104,7 +105,7 @@ namespace Solvotor.Opf3
 			orderBy.Add(
 				new OrderByExpression(
 					Expression.Call(
-						(MethodInfo)MethodInfo.GetCurrentMethod().MakeGenericMethod(typeof(TSource), typeof(TKey)),
+						((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TKey)),
 						Expression.Constant(source),
 						Expression.Quote(keySelector)
 					),
@@ -125,7 +126,7 @@ namespace Solvotor.Opf3
 			orderBy.Add(
 				new OrderByExpression(
 					Expression.Call(
-						(MethodInfo)MethodInfo.GetCurrentMethod().MakeGenericMethod(typeof(TSource), typeof(TKey)),
+						((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TKey)),
 						Expression.Constant(source),
 						Expression.Quote(keySelector)
 					),
@@ -146,7 +147,7 @@ namespace Solvotor.Opf3
 			orderBy.Add(
 				new OrderByExpression(
 					Expression.Call(
-						(MethodInfo)MethodInfo.GetCurrentMethod().MakeGenericMethod(typeof(TSource), typeof(TKey)),
+						((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TKey)),
 						Expression.Constant(source),
 						Expression.Quote(keySelector)
 					),
@@ -170,7 +171,7 @@ namespace Solvotor.Opf3
 			LinqQuery<TResult> query = outer.Clone<TResult>();
 			query.Expressions.Join.Add(
 				Expression.Call(
-					(MethodInfo)MethodInfo.GetCurrentMethod().MakeGenericMethod(typeof(TOuter), typeof(TInner), typeof(TKey), typeof(TResult)),
+					((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TOuter), typeof(TInner), typeof(TKey), typeof(TResult)),
 					Expression.Constant(outer),
 					Expression.Constant(inner),
 					Expression.Quote(outerKeySelector),
@@ -194,7 +195,7 @@ namespace Solvotor.Opf3
 			LinqQuery<TResult> query = outer.Clone<TResult>();
 			query.Expressions.GroupJoin.Add(
 				Expression.Call(
-					(MethodInfo)MethodInfo.GetCurrentMethod().MakeGenericMethod(typeof(TOuter), typeof(TInner), typeof(TKey), typeof(TResult)),
+					((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TOuter), typeof(TInner), typeof(TKey), typeof(TResult)),
 					Expression.Constant(outer),
 					Expression.Constant(inner),
 					Expression.Quote(outerKeySelector),
@@ -218,7 +219,7 @@ namespace Solvotor.Opf3
 			// Only one SelectMany and one Select are kept; calling again replaces the earlier one.
 			bag.SelectMany =
 				Expression.Call(
-					(MethodInfo)MethodInfo.GetCurrentMethod().MakeGenericMethod(typeof(TSource), typeof(TCollection), typeof(TResult)),
+					((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TCollection), typeof(TResult)),
 					Expression.Constant(source),
 					Expression.Quote(collectionSelector),
 					Expression.Quote(resultSelector)
@@ -236,7 +237,7 @@ namespace Solvotor.Opf3
 			ExpressionsBag bag = query.Expressions;
 			bag.Select =
 				Expression.Call(
-					(MethodInfo)MethodInfo.GetCurrentMethod().MakeGenericMethod(typeof(TSource), typeof(TResult)),
+					((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TResult)),
 					Expression.Constant(source),
 					Expression.Quote(selector)
 				);

@@ -36,9 +36,8 @@ namespace Solvotor.Opf3.Linq {
         /// </summary>
         /// <returns></returns>
         public bool IsEmpty() {
-            // TopCount is not considered, so a bag holding only a count is treated as empty.
             return (_where.Count == 0 && _orderBy.Count == 0 && _groupJoin.Count == 0 && SelectMany == null
-                && _join.Count == 0 && Select == null);
+                && _join.Count == 0 && Select == null && _topCount == 0);
         }
 
         #endregion public members;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq.Expressions;
+using Expression = System.Linq.Expressions.Expression;
 using Solvotor.Opf3.Query;
 using Solvotor.Opf3.Storages;
 using Solvotor.Opf3.Linq;

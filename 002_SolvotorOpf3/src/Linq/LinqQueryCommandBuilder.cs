@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Linq;
 using System.Linq.Expressions;
+using Expression = System.Linq.Expressions.Expression;
 using System.Reflection;
 using System.Data;
 using Solvotor.Opf3.Storages;
@@ -115,9 +116,9 @@ namespace Solvotor.Opf3.Linq {
         /// it is still empty.
         /// </summary>
         private static CompiledQuery CreateQuery(ExpressionsBag bag, SqlStorageBase storage, Type persistentType, QueryTypes queryType) {
-            // With no expressions at all the command is built directly, without a SqlBuilder, and
-            // has no parameters.
-            if (bag.IsEmpty()) {
+            // A load with no expressions at all is built directly, without a SqlBuilder, and has no
+            // parameters.
+            if (bag.IsEmpty() && queryType == QueryTypes.Load) {
                 // default case is that all instances of the queried type are delivered.
                 TypeMapping mapping = TypeMapping.GetTypeMapping(persistentType);
                 IDbCommand command = storage.CreateCommand();
@@ -177,7 +178,7 @@ namespace Solvotor.Opf3.Linq {
                     if (builder.OrderBy.Length > 0)
                         builder.OrderBy.Append(", ");
                     builder.OrderBy.Append(ProcessExpression(orderByExpression.Expression, builder, new StringBuilder()));
-                    builder.OrderBy.Append(orderByExpression.Direction == SortDirections.Asc ? " asc" : " desc");
+                    builder.OrderBy.Append(orderByExpression.Direction == SortDirections.Ascending ? " asc" : " desc");
                 }
 
                 // first case: type is anonymous - in this case the value from the selectexpression is used
@@ -513,7 +514,7 @@ namespace Solvotor.Opf3.Linq {
 
             private ExpressionsBag _bag = null;
             private Type _persistentType = null;
-            private QueryTypes _queryType = QueryTypes.None;
+            private QueryTypes _queryType = QueryTypes.Unknown;
 
             #endregion fields
 
@@ -674,7 +675,7 @@ namespace Solvotor.Opf3.Linq {
                     command.Parameters.Add(parameter);
                 }
 
-                return new CompiledQuery(command, QueryTypes.Load);
+                return new CompiledQuery(command, _queryType);
             }
 
             #endregion properties
