@@ -166,8 +166,10 @@ namespace System.Data.OracleClient
 					increment = long.Parse(option.Groups[1].Value, CultureInfo.InvariantCulture);
 				if (SequenceExists(target, name))
 					throw new OracleException(955, "name is already used by an existing object", null);
-				return "INSERT INTO " + SequenceTable + " (name, value, increment) VALUES ('" + name + "', "
-					+ Number(start - increment) + ", " + Number(increment) + ")";
+				target.Parameters.AddWithValue("$name", name);
+				target.Parameters.AddWithValue("$value", start - increment);
+				target.Parameters.AddWithValue("$increment", increment);
+				return "INSERT INTO " + SequenceTable + " (name, value, increment) VALUES ($name, $value, $increment)";
 			}
 
 			m = DropSequence.Match(sql);
@@ -175,7 +177,8 @@ namespace System.Data.OracleClient
 			{
 				if (!SequenceExists(target, m.Groups[1].Value))
 					throw new OracleException(2289, "sequence does not exist", null);
-				return "DELETE FROM " + SequenceTable + " WHERE name = '" + m.Groups[1].Value + "'";
+				target.Parameters.AddWithValue("$name", m.Groups[1].Value);
+				return "DELETE FROM " + SequenceTable + " WHERE name = $name";
 			}
 
 			// Within one statement every NEXTVAL of the same sequence gives the same value, as in Oracle.
@@ -187,10 +190,11 @@ namespace System.Data.OracleClient
 				if (!values.TryGetValue(name, out value))
 				{
 					RunHelper(target, EnsureSequenceTable);
-					object next = RunHelper(target, "UPDATE " + SequenceTable + " SET value = value + increment WHERE name = '" + name + "' RETURNING value");
+					object next = RunHelper(target, "UPDATE " + SequenceTable + " SET value = value + increment WHERE name = $name RETURNING value", name);
 					if (next == null)
 						throw new OracleException(2289, "sequence does not exist", null);
-					value = Convert.ToString(next, CultureInfo.InvariantCulture);
+					value = "$nextval" + values.Count;
+					target.Parameters.AddWithValue(value, next);
 					values[name] = value;
 				}
 				return value;
@@ -213,10 +217,8 @@ namespace System.Data.OracleClient
 		private static bool SequenceExists(SqliteCommand target, string name)
 		{
 			RunHelper(target, EnsureSequenceTable);
-			return RunHelper(target, "SELECT 1 FROM " + SequenceTable + " WHERE name = '" + name + "'") != null;
+			return RunHelper(target, "SELECT 1 FROM " + SequenceTable + " WHERE name = $name", name) != null;
 		}
-
-		private static string Number(long value) => value.ToString(CultureInfo.InvariantCulture);
 	}
 
 	/// <summary>

@@ -134,14 +134,19 @@ namespace Stubs.DataClients
 			return sql;
 		}
 
-		/// <summary>Runs a helper statement on the connection and transaction of <paramref name="target"/>.</summary>
-		private protected static object RunHelper(SqliteCommand target, string sql)
+		/// <summary>
+		/// Runs a helper statement on the connection and transaction of <paramref name="target"/>;
+		/// <paramref name="name"/> is bound as $name.
+		/// </summary>
+		private protected static object RunHelper(SqliteCommand target, string sql, string name = null)
 		{
 			using (var cmd = target.Connection.CreateCommand())
 			{
 				cmd.Transaction = target.Transaction;
 				cmd.CommandTimeout = target.CommandTimeout;
 				cmd.CommandText = sql;
+				if (name != null)
+					cmd.Parameters.AddWithValue("$name", name);
 				return cmd.ExecuteScalar();
 			}
 		}
