@@ -62,6 +62,15 @@ namespace Solvotor.Opf3
 			base.RemoveItem(index);
 		}
 
+		/// <summary>
+		/// A replaced object counts as removed, and views see a removal and an addition.
+		/// </summary>
+		protected override void SetItem(int index, T item)
+		{
+			this.RemoveItem(index);
+			this.InsertItem(index, item);
+		}
+
 		protected override void ClearItems()
 		{
 			this._removedList.AddRange(this);

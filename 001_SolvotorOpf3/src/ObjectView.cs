@@ -143,12 +143,12 @@ namespace Solvotor.Opf3
 
         private void ItemAdded(ListChangedEventArgs e)
         {
-            // The new item is appended to both lists. A sorted view is not re-sorted here, so it
-            // stays at the end until Sort is set again.
+            // The new item is appended to the view and inserted at its set position in _innerList.
+            // A sorted view is not re-sorted here, so it stays at the end until Sort is set again.
             T item = _objectSet[e.NewIndex];
 
             _list.Add(item);
-            _innerList.Add(item);
+            _innerList.Insert(e.NewIndex, item);
         }
 
         #endregion

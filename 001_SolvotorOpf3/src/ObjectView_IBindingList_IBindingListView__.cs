@@ -249,6 +249,8 @@ namespace Solvotor.Opf3
         /// <param name="itemIndex">The index of the item being added.</param>
         void ICancelAddNew.EndNew(int itemIndex)
         {
+            if (_addNewPos >= 0 && _addNewPos == itemIndex)
+                _addNewPos = -1;
         }
         #endregion
 
@@ -464,7 +466,7 @@ namespace Solvotor.Opf3
                 if (typeof(T).GetProperty(prop.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) == null)
                     throw new ArgumentException(string.Format("Property '{0}' not found.", prop.Name));
 
-                if (i > 0) sortString.Append(',');
+                if (sortString.Length > 0) sortString.Append(',');
 
                 sortString.Append(CreateSortString(prop, listSortDescription.SortDirection));
             }
