@@ -137,44 +137,44 @@ namespace Solvotor.Opf3
 			IObjectNotification notification = obj as IObjectNotification;
 			IConcurrencyManager concurrencyManager = this._context.ConcurrencyManager;
 			ConcurrencyManagerEventArgs concurrencyArgs = new ConcurrencyManagerEventArgs(oi, this._context);
-			switch (operation)
-			{
-				case PersistentOperations.Insert:
-					if (notification != null)
-						notification.OnBeforeInsert(new ObjectNotificationEventArgs(this._context));
-					if (concurrencyManager != null)
-						concurrencyManager.OnBeforeInsert(obj, concurrencyArgs);
-					break;
-				case PersistentOperations.Update:
-					if (notification != null)
-						notification.OnBeforeUpdate(new ObjectNotificationEventArgs(this._context));
-					if (concurrencyManager != null)
-						concurrencyManager.OnBeforeUpdate(obj, concurrencyArgs);
-					break;
-				default:
-					if (notification != null)
-						notification.OnBeforeDelete(new ObjectNotificationEventArgs(this._context));
-					if (concurrencyManager != null)
-						concurrencyManager.OnBeforeDelete(obj, concurrencyArgs);
-					break;
-			}
-
-			if (operation != PersistentOperations.Delete)
-			{
-				foreach (IMemberInfo mi in mapping.Members)
-				{
-					if (!mi.IsNullable && !mi.FieldAttribute.AutoNumber && mi.GetValue(obj) == null)
-						throw new ConstraintException("Member " + mi.Name + " of type " + mapping.PersistentType + " doesn't allow null.");
-				}
-			}
-
-			ITransactionStorage transactionStorage = this._context.Storage as ITransactionStorage;
-			if (transactionStorage != null && transactionStorage.IsTransactionActive)
-				transactionStorage.ActiveTransaction.Register(oi);
-
-			this._operations[obj] = operation;
 			try
 			{
+				switch (operation)
+				{
+					case PersistentOperations.Insert:
+						if (notification != null)
+							notification.OnBeforeInsert(new ObjectNotificationEventArgs(this._context));
+						if (concurrencyManager != null)
+							concurrencyManager.OnBeforeInsert(obj, concurrencyArgs);
+						break;
+					case PersistentOperations.Update:
+						if (notification != null)
+							notification.OnBeforeUpdate(new ObjectNotificationEventArgs(this._context));
+						if (concurrencyManager != null)
+							concurrencyManager.OnBeforeUpdate(obj, concurrencyArgs);
+						break;
+					default:
+						if (notification != null)
+							notification.OnBeforeDelete(new ObjectNotificationEventArgs(this._context));
+						if (concurrencyManager != null)
+							concurrencyManager.OnBeforeDelete(obj, concurrencyArgs);
+						break;
+				}
+
+				if (operation != PersistentOperations.Delete)
+				{
+					foreach (IMemberInfo mi in mapping.Members)
+					{
+						if (!mi.IsNullable && !mi.FieldAttribute.AutoNumber && mi.GetValue(obj) == null)
+							throw new ConstraintException("Member " + mi.Name + " of type " + mapping.PersistentType + " doesn't allow null.");
+					}
+				}
+
+				ITransactionStorage transactionStorage = this._context.Storage as ITransactionStorage;
+				if (transactionStorage != null && transactionStorage.IsTransactionActive)
+					transactionStorage.ActiveTransaction.Register(oi);
+
+				this._operations[obj] = operation;
 				object result = this._context.Storage.ExecuteCommand(this.GetQuery(obj, operation));
 				if (operation == PersistentOperations.Insert && result != null)
 				{
