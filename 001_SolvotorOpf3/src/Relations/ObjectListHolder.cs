@@ -144,7 +144,9 @@ namespace Solvotor.Opf3.Relations
 		{
 			this.ObjectContext = context;
 
-			if (this.ManagedObject == null)
+			// A list neither loaded nor filled has nothing to persist; going on would delete the
+			// link rows of a many-to-many relation.
+			if (this.ManagedObject == null || (!this.IsLoaded && ((IList<T>)this.ManagedObject).Count == 0))
 				return;
 
 			if (PersistDepths.Flat == persistDepth)
