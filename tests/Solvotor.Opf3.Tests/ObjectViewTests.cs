@@ -91,6 +91,29 @@ namespace Solvotor.Opf3.Tests.Views
 				ListChangedType.ItemDeleted, ListChangedType.ItemDeleted, ListChangedType.ItemAdded, ListChangedType.Reset }, changes);
 		}
 
+		private sealed class MovingSet : ObjectSet<Person>
+		{
+			public MovingSet(IEnumerable<Person> people) : base(people) { }
+
+			public void Move(int from, int to)
+			{
+				Person moved = Items[from];
+				Items.RemoveAt(from);
+				Items.Insert(to, moved);
+				OnListChanged(new ListChangedEventArgs(ListChangedType.ItemMoved, to, from));
+			}
+		}
+
+		[Fact]
+		public void FollowsAMoveInTheSet()
+		{
+			var set = new MovingSet(People());
+			var view = new ObjectView<Person>(set);
+			set.Move(0, 2);
+			set.RemoveAt(0);
+			Assert.Equal("Bob,Cid,-", Names(view));
+		}
+
 		[Fact]
 		public void AddNewAndCancelNewLeaveTheSetAsItWas()
 		{

@@ -153,7 +153,7 @@ namespace Solvotor.Opf3.Linq {
         #endregion properties
     }
     /// <summary>
-    /// A simple helper class, that contains the linqquery orders, namely SortDirections.Asc or SortDirections.Desc.
+    /// A simple helper class, that contains the linqquery orders, namely SortDirections.Ascending or SortDirections.Descending.
     /// </summary>
     internal sealed class OrderByExpression {
         #region fields
