@@ -13,19 +13,9 @@ namespace System.Data.OracleClient
 	/// <summary>A connection; the connection string is a SQLite one (e.g. "Data Source=/tmp/x.db").</summary>
 	public sealed class OracleConnection : StandInConnection
 	{
-		public OracleConnection()
-			: base("")
-		{
-		}
-
 		public OracleConnection(string connectionString)
 			: base(connectionString)
 		{
-		}
-
-		public new OracleTransaction BeginTransaction()
-		{
-			return (OracleTransaction)BeginDbTransaction(IsolationLevel.Unspecified);
 		}
 
 		public new OracleTransaction BeginTransaction(IsolationLevel isolationLevel)

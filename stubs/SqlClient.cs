@@ -12,19 +12,9 @@ namespace System.Data.SqlClient
 	/// <summary>A connection; the connection string is a SQLite one (e.g. "Data Source=/tmp/x.db").</summary>
 	public sealed class SqlConnection : StandInConnection
 	{
-		public SqlConnection()
-			: base("")
-		{
-		}
-
 		public SqlConnection(string connectionString)
 			: base(connectionString)
 		{
-		}
-
-		public new SqlTransaction BeginTransaction()
-		{
-			return (SqlTransaction)BeginDbTransaction(IsolationLevel.Unspecified);
 		}
 
 		public new SqlTransaction BeginTransaction(IsolationLevel isolationLevel)

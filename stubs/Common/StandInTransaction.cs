@@ -71,12 +71,6 @@ namespace Stubs.DataClients
 			Run("ROLLBACK TO SAVEPOINT " + Quote(savepointName));
 		}
 
-		/// <summary>Runs <c>RELEASE SAVEPOINT "name"</c>.</summary>
-		public override void Release(string savepointName)
-		{
-			Run("RELEASE SAVEPOINT " + Quote(savepointName));
-		}
-
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
