@@ -153,9 +153,13 @@ namespace Solvotor.Opf3.Mapping
 		{
 			get
 			{
-				return Attribute.IsDefined(this._persistentType, typeof(CompilerGeneratedAttribute))
-					&& this._persistentType.Name.Contains("AnonymousType");
+				return IsAnonymous(this._persistentType);
 			}
+		}
+
+		internal static bool IsAnonymous(Type type)
+		{
+			return Attribute.IsDefined(type, typeof(CompilerGeneratedAttribute)) && type.Name.Contains("AnonymousType");
 		}
 	}
 }

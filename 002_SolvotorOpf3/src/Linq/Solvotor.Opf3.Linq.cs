@@ -54,7 +54,7 @@ namespace Solvotor.Opf3.Linq {
             if (type == null) throw new System.ArgumentNullException("type");
             // Only anonymous types are claimed; returning null leaves any other type, closure
             // classes too, to other mapping providers.
-            if (!IsAnonymousType(type)) return null; else {
+            if (!Solvotor.Opf3.Mapping.TypeMapping.IsAnonymous(type)) return null; else {
                 PersistentAttribute attribute = new PersistentAttribute();
                 // Rights is set to the single flag value 1, which is how this mapping marks
                 // anonymous types as read-only.
@@ -65,7 +65,7 @@ namespace Solvotor.Opf3.Linq {
         public FieldAttribute GetMemberFieldAttribute(System.Type type, System.Reflection.MemberInfo member) {
             // Only backing fields are mapped; properties of the anonymous type get no field
             // attribute.
-            if (!IsAnonymousType(type)) return null; else if (member is System.Reflection.FieldInfo) {
+            if (!Solvotor.Opf3.Mapping.TypeMapping.IsAnonymous(type)) return null; else if (member is System.Reflection.FieldInfo) {
                 // Backing fields are named like "<Total>i__Field", so the column name is the text
                 // between the angle brackets: here "Total".
                 int start = member.Name.IndexOf("<");
@@ -77,9 +77,6 @@ namespace Solvotor.Opf3.Linq {
             return null;
         }
         public AnonymousTypeMappingProvider() {
-        }
-        private static bool IsAnonymousType(System.Type type) {
-            return System.Attribute.IsDefined(type, typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute)) && type.Name.Contains("AnonymousType");
         }
     }
     internal interface ILinqQuery : Solvotor.Opf3.Query.IQuery {
