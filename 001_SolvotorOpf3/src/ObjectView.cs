@@ -69,20 +69,22 @@ namespace Solvotor.Opf3
 
         internal void NotifyListChanged(object sender, ListChangedEventArgs e)
         {
-            ((ICancelAddNew)this).EndNew(_addNewPos);
+            // Each case updates both lists before the event is raised, so ListChanged handlers
+            // already see the updated view, and gives the item's position in the view.
+            int index = e.NewIndex;
 
-            // Each case updates both lists before the event is forwarded, so ListChanged handlers
-            // already see the updated view.
             switch (e.ListChangedType)
             {
                 case ListChangedType.ItemAdded: //Ein Item wurde ADDED
-                    ItemAdded(e);
+                    index = ItemAdded(e);
                     break;
                 case ListChangedType.ItemMoved: //Ein Item wurde MOVED
-                    ItemMoved(e);
+                    // A move in the set changes nothing in a sorted view and raises no ListChanged.
+                    if (!ItemMoved(e))
+                        return;
                     break;
                 case ListChangedType.ItemDeleted: //Ein Item wurde DELETED
-                    ItemDeleted(e);
+                    index = ItemDeleted(e);
                     break;
                 case ListChangedType.Reset:
                     Reset();
@@ -90,7 +92,8 @@ namespace Solvotor.Opf3
                 case ListChangedType.ItemChanged:
                     // An ItemChanged for an item that is not in _list is dropped and raises no
                     // ListChanged.
-                    if (!ItemChanged(e))
+                    index = ItemChanged(e);
+                    if (index == -1)
                         return;
                     break;
                 default:
@@ -99,56 +102,62 @@ namespace Solvotor.Opf3
                     throw new NotSupportedException("Not supported! Please, add the case to the ObjectView<T>.");
             }
 
-            // The set's event args are forwarded as they are. After a sort, NewIndex may differ
-            // from the item's position in this view.
-            OnListChanged(e);
+            // A change to the pending AddNew item leaves it pending. Any other change ends it.
+            if (e.ListChangedType != ListChangedType.ItemChanged || index != _addNewPos)
+                ((ICancelAddNew)this).EndNew(_addNewPos);
+
+            // The raised event carries the view position. In an unsorted view, which keeps the
+            // set's order, it equals the set position and the set's event args are forwarded.
+            OnListChanged(index == e.NewIndex ? e : new ListChangedEventArgs(e.ListChangedType, index, e.PropertyDescriptor));
         }
 
-        private bool ItemChanged(ListChangedEventArgs e)
+        private int ItemChanged(ListChangedEventArgs e)
         {
             // NewIndex is a set position, so the item is taken from _innerList, which shares the
             // set's order.
             T item = _innerList[e.NewIndex];
 
-            return _list.Contains(item);
+            return _list.IndexOf(item);
         }
 
-        private void ItemDeleted(ListChangedEventArgs e)
+        private int ItemDeleted(ListChangedEventArgs e)
         {
-            // The item is read before RemoveAt so it can still be removed from _list, whose order
+            // The item is read before RemoveAt so it can still be found in _list, whose order
             // may differ.
             var item = _innerList[e.NewIndex];
+            int index = _list.IndexOf(item);
 
             _innerList.RemoveAt(e.NewIndex);
-            _list.Remove(item);
+            _list.RemoveAt(index);
+            return index;
         }
 
-        private void ItemMoved(ListChangedEventArgs e)
+        private bool ItemMoved(ListChangedEventArgs e)
         {
             var item = _innerList[e.OldIndex];
 
             _innerList.RemoveAt(e.OldIndex);
             _innerList.Insert(e.NewIndex, ObjectSet[e.NewIndex]);
 
-            // A move only changes an item's position in the set. An item that is not in _list
-            // needs nothing further.
-            var oldIndex = _list.IndexOf(item);
+            if (_sorted)
+                return false;
 
-            if (oldIndex == -1) //Objekt NICHT in der gefilterten Liste
-                return;
-
-            _list.RemoveAt(oldIndex);
-            _list.Insert(oldIndex, item);
+            _list.RemoveAt(e.OldIndex);
+            _list.Insert(e.NewIndex, item);
+            return true;
         }
 
-        private void ItemAdded(ListChangedEventArgs e)
+        private int ItemAdded(ListChangedEventArgs e)
         {
-            // The new item is appended to the view and inserted at its set position in _innerList.
-            // A sorted view is not re-sorted here, so it stays at the end until Sort is set again.
+            // The new item is inserted at its set position in _innerList and, in an unsorted view,
+            // in _list. A sorted view is not re-sorted here, so the item goes to its end and stays
+            // there until Sort is set again.
             T item = _objectSet[e.NewIndex];
+            int index = _sorted ? _list.Count : e.NewIndex;
 
-            _list.Add(item);
+            _list.Insert(index, item);
             _innerList.Insert(e.NewIndex, item);
+            return index;
         }
 
         #endregion
@@ -310,11 +319,12 @@ namespace Solvotor.Opf3
         /// </summary>
         public void Reset()
         {
-            ((IBindingList)this).RemoveSort();
+            _sorted = false;
+            _sort = String.Empty;
+            _listSortDescription = null;
             ((IBindingListView)this).RemoveFilter();
 
-            // The sort is cleared before the lists are rebuilt, so the rebuilt _list is in set
-            // order and IsSorted is false. This method raises no ListChanged itself.
+            // The rebuilt _list is in set order. This method raises no ListChanged itself.
             CreateObjectViewData(_objectSet);
         }
         #endregion

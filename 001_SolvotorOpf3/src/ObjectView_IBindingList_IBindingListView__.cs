@@ -161,11 +161,9 @@ namespace Solvotor.Opf3
         /// </summary>
         void IBindingList.RemoveSort()
         {
-            // Only the sort state is cleared. _list keeps its current order until
-            // CreateObjectViewData rebuilds it, as Reset does right after.
-            _sorted = false;
-            _sort = String.Empty;
-            _listSortDescription = null;
+            // Reset clears the sort and rebuilds _list in the set's order.
+            Reset();
+            OnListChanged(new ListChangedEventArgs(ListChangedType.Reset, -1));
         }
 
         /// <summary>
@@ -287,6 +285,8 @@ namespace Solvotor.Opf3
                 _listSortDescription = ParseSortString(value);
                 _sort = value;
                 _sorted = true;
+                // The sort moves the pending AddNew item, so it is ended and CancelNew removes nothing.
+                ((ICancelAddNew)this).EndNew(_addNewPos);
 
                 // List<T>.Sort is not stable. Items equal on every sort column may change their
                 // relative order.
@@ -432,8 +432,8 @@ namespace Solvotor.Opf3
                 PropertyDescriptor prop = (PropertyDescriptor)Activator.CreateInstance(sortPropertyListType, BindingFlags.Instance |
                     BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { 
                         typeof(T), mvalue, pinfo.PropertyType, 
-                        pinfo, pinfo.GetGetMethod(),
-                        pinfo.GetSetMethod(),
+                        pinfo, pinfo.GetGetMethod(true),
+                        pinfo.GetSetMethod(true),
                         attrs }, null);
 
                 ls[i] = new ListSortDescription(prop, direction);

@@ -7,11 +7,21 @@ using Xunit;
 
 namespace Solvotor.Opf3.Tests.Views
 {
-	public class Person
+	public class Person : INotifyPropertyChanged
 	{
-		public string Name { get; set; }
+		private string _name;
+
+		public string Name
+		{
+			get { return _name; }
+			set { _name = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Name")); }
+		}
 
 		public int Age { get; set; }
+
+		private int Rank { get { return -Age; } }
+
+		public event PropertyChangedEventHandler PropertyChanged;
 	}
 
 	public class ObjectViewTests
@@ -60,6 +70,13 @@ namespace Solvotor.Opf3.Tests.Views
 			((IBindingListView)view).ApplySort(new ListSortDescriptionCollection(new[] {
 				null, new ListSortDescription(age, ListSortDirection.Ascending), new ListSortDescription(name, ListSortDirection.Descending) }));
 			Assert.Equal("Ann,-,Cid,Bob", Names(view));
+
+			view.Sort = "Rank, Name";
+			Assert.Equal("Bob,Cid,-,Ann", Names(view));
+			changes.Clear();
+			((IBindingList)view).RemoveSort();
+			Assert.Equal("Bob,Ann,Cid,-", Names(view));
+			Assert.Equal(new[] { ListChangedType.Reset }, changes);
 		}
 
 		[Fact]
@@ -69,7 +86,8 @@ namespace Solvotor.Opf3.Tests.Views
 			var view = new ObjectView<Person>(set);
 			view.Sort = "Name";
 			var changes = new List<ListChangedType>();
-			view.ListChanged += (s, e) => changes.Add(e.ListChangedType);
+			var at = new List<int>();
+			view.ListChanged += (s, e) => { changes.Add(e.ListChangedType); at.Add(e.NewIndex); };
 
 			var dan = new Person { Name = "Dan" };
 			set.Add(dan);
@@ -83,12 +101,14 @@ namespace Solvotor.Opf3.Tests.Views
 
 			set[0] = eve;
 			Assert.Equal("-,Cid,Dan,Eve", Names(view));
+			dan.Name = "Dax";
 
 			set.Clear();
 			Assert.Empty(view);
 			Assert.False(((IBindingList)view).IsSorted);
 			Assert.Equal(new[] { ListChangedType.ItemAdded, ListChangedType.ItemDeleted, ListChangedType.ItemAdded,
-				ListChangedType.ItemDeleted, ListChangedType.ItemDeleted, ListChangedType.ItemAdded, ListChangedType.Reset }, changes);
+				ListChangedType.ItemDeleted, ListChangedType.ItemDeleted, ListChangedType.ItemAdded, ListChangedType.ItemChanged, ListChangedType.Reset }, changes);
+			Assert.Equal(new[] { 4, 1, 4, 4, 1, 3, 2, -1 }, at);
 		}
 
 		private sealed class MovingSet : ObjectSet<Person>
@@ -111,7 +131,13 @@ namespace Solvotor.Opf3.Tests.Views
 			var view = new ObjectView<Person>(set);
 			set.Move(0, 2);
 			set.RemoveAt(0);
-			Assert.Equal("Bob,Cid,-", Names(view));
+			set.Insert(1, new Person { Name = "Eve" });
+			Assert.Equal("Cid,Eve,Bob,-", Names(view));
+
+			view.Sort = "Name";
+			view.ListChanged += (s, e) => Assert.Fail("moved");
+			set.Move(0, 3);
+			Assert.Equal("-,Bob,Cid,Eve", Names(view));
 		}
 
 		[Fact]
@@ -125,11 +151,14 @@ namespace Solvotor.Opf3.Tests.Views
 			var added = (Person)((IBindingList)view).AddNew();
 			Assert.Same(added, set[4]);
 			Assert.Equal(4, view.IndexOf(added));
+			added.Name = "Zed";
 			((ICancelAddNew)view).CancelNew(4);
 			Assert.Equal(before, set.ToList());
 			Assert.Empty(set.RemovedList);
 
 			((ICollection<Person>)view).Add(null);
+			view.Sort = "Age, Name";
+			((ICancelAddNew)view).CancelNew(4);
 			Assert.Equal(5, set.Count);
 			set.RemoveAt(0);
 			((ICancelAddNew)view).CancelNew(4);
@@ -138,7 +167,7 @@ namespace Solvotor.Opf3.Tests.Views
 
 			view.RemoveAt(1);
 			((IList)view).Remove(view[1]);
-			Assert.Equal("Bob,Ann,Cid", Names(set.RemovedList));
+			Assert.Equal("Bob,-,Ann", Names(set.RemovedList));
 			Assert.Equal(2, ((IList)view).Count);
 		}
 
