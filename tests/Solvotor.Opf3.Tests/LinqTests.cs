@@ -8,6 +8,7 @@ using Solvotor.Opf3.Query;
 using Solvotor.Opf3.Storages;
 using Solvotor.Opf3.Storages.MsSql;
 using Solvotor.Opf3.Storages.Oracle;
+using Solvotor.Opf3.Tests.Context;
 using Xunit;
 
 namespace Solvotor.Opf3.Tests.Linq
@@ -39,6 +40,16 @@ namespace Solvotor.Opf3.Tests.Linq
 
 		[Field("Kind")]
 		public string Kind { get; set; }
+	}
+
+	[Persistent("LqPerson")]
+	public class LqCaps
+	{
+		[Field("Id", Identifier = true)]
+		public long Id { get; set; }
+
+		[Field("Name")]
+		public Caps Name { get; set; }
 	}
 
 	public class LinqTests
@@ -140,6 +151,28 @@ namespace Solvotor.Opf3.Tests.Linq
 			string end = "n";
 			Assert.Equal("Ann", Names(people.Where(p => p.Name.EndsWith(end))));
 			Assert.Equal("Bob,Dana", Names(people.Where(p => !p.Name.StartsWith("A"))));
+		}
+
+		private static int MaxAge = 35;
+
+		[Fact]
+		public void CapturedStaticAndLeftValuesBecomeConvertedParameters()
+		{
+			var ctx = Oracle();
+			var people = ctx.GetPersistents<LqPerson>().OrderBy(p => p.Id);
+			var f = new { MinAge = 35, Prefix = "B", Ages = new object[] { 40 } };
+			var ann = new LqPerson { Id = 1 };
+			Assert.Equal("Bob,", Names(people.Where(p => p.Age > f.MinAge)));
+			Assert.Equal(2, ctx.GetPersistents<LqPet>().Where(x => x.OwnerId == ann.Id).ToArray().Length);
+			Assert.Equal("Ann,Dana", Names(people.Where(p => p.Age < MaxAge)));
+			Assert.Equal("Bob", Names(people.Where(p => p.Name.StartsWith(f.Prefix))));
+			Assert.Equal("Bob", Names(people.Where(p => QueryUtility.In(p.Age, f.Ages))));
+			Assert.Equal(4, Assert.Single(people.Where(p => null == p.Name)).Id);
+			var bang = Context(new Bang("Data Source=" + Db.NewFile()));
+			bang.Storage.ExecuteCommand(new SqlQuery("INSERT INTO LqPerson VALUES (5, 'EVE!', 0, '2000-01-01 00:00:00')"));
+			Assert.Equal(5, Assert.Single(bang.GetPersistents<LqPerson>().Where(p => p.Name == "EVE")).Id);
+			var caps = new Caps { V = "eve" };
+			Assert.Equal(5, Assert.Single(bang.GetPersistents<LqCaps>().Where(c => c.Name == caps)).Id);
 		}
 
 		public static bool Within(int value, int low, int high)

@@ -231,7 +231,7 @@ namespace Solvotor.Opf3.Storages
 		/// <summary>
 		/// Adds the value as a parameter and returns its name as written in the SQL text.
 		/// </summary>
-		protected static string AddParameter(SqlStorageBase storage, IDbCommand command, object value, Type type)
+		protected internal static string AddParameter(SqlStorageBase storage, IDbCommand command, object value, Type type)
 		{
 			IUserDefinedType udt = value as IUserDefinedType;
 			if (udt != null)

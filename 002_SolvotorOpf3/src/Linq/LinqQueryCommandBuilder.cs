@@ -313,20 +313,14 @@ namespace Solvotor.Opf3.Linq {
             return value;
         }
         private static StringBuilder ProcessMemberExpression(MemberExpression expression, SqlBuilder builder, StringBuilder value) {
+            // A member chain that starts at a captured or static value is read now, at translation
+            // time, and sent as a parameter. Later changes to the captured variable therefore need
+            // a new translation.
+            if (IsValue(expression)) return AddParameter(GetValue(expression), expression.Type, builder, value);
             // Dispatches on whether the owner of the member has a persistent mapping.
             Type type = expression.Expression.Type;
             if (!TypeMapping.HasPersistentMapping(type)) {
-                // Evaluate non-persistent types as parmeters:
-                ConstantExpression constantExpression = expression.Expression as ConstantExpression;
-                if (constantExpression == null) return value;
-                object obj = expression.Expression != null ? constantExpression.Value : null;
-                PropertyInfo propInfo = expression.Member as PropertyInfo;
-                // The member value is read now, at translation time, and sent as a parameter.
-                // Later changes to the captured variable therefore need a new translation.
-                if (propInfo != null) return AddParameter(propInfo.GetValue(obj, null), expression.Type, builder, value);
-                FieldInfo fieldInfo = expression.Member as FieldInfo;
-                if (fieldInfo != null) return AddParameter(fieldInfo.GetValue(obj), expression.Type, builder, value);
-                throw new NotSupportedException("Other types than methods, fields and properties can't be evaluated by the builder.");
+                return value;
             } else {
                 // if we access anonymous types there is nothing to process here:
                 TypeMapping mapping;
@@ -363,10 +357,12 @@ namespace Solvotor.Opf3.Linq {
                 value.Append(")");
             } else {
                 // Left operand, operator and right operand share one StringBuilder. AddParameter
-                // depends on this, because it inspects the operator just written.
-                ProcessExpression(expression.Left, builder, value);
+                // depends on this, because it inspects the operator just written; so a value on the
+                // left of = or <> is written on the right, where a null becomes "is null".
+                bool swap = (expression.NodeType == ExpressionType.Equal || expression.NodeType == ExpressionType.NotEqual) && IsValue(expression.Left);
+                ProcessExpression(swap ? expression.Right : expression.Left, builder, value);
                 ProcessNodeType(expression.NodeType, builder, value);
-                ProcessExpression(expression.Right, builder, value);
+                ProcessExpression(swap ? expression.Left : expression.Right, builder, value);
             }
 
             return value.Append(")");
@@ -476,16 +472,30 @@ namespace Solvotor.Opf3.Linq {
                 }
                 return value;
             } else {
-                // Names follow the current parameter count, so they are p0, p1, … in visiting
-                // order. The storage may rewrite the name through the ref argument, and the
-                // rewritten name is what is written into the SQL.
-                string parameterName = "p" + builder.Parameters.Count;
-                builder.Parameters.Add(builder.Storage.CreateParameter(builder.Parameters.Count
-                    , ref parameterName
-                    , paramValue
-                    , type));
-                return value.Append(parameterName);
+                // The core's builder converts the value, names it p0, p1, … in visiting order and
+                // returns the name as the storage writes it.
+                return value.Append(SqlStorageCommandBuilder.AddParameter(builder.Storage, builder.Command, paramValue, type));
             }
+        }
+
+        /// <summary>
+        /// True for a constant, or a member chain that starts at a captured or static value rather
+        /// than at a lambda parameter.
+        /// </summary>
+        private static bool IsValue(Expression expression) {
+            while (expression is MemberExpression)
+                expression = ((MemberExpression)expression).Expression;
+            return expression == null || expression is ConstantExpression;
+        }
+
+        /// <summary>
+        /// Reads the current value of a member chain that starts at a constant or a static member.
+        /// </summary>
+        internal static object GetValue(MemberExpression expression) {
+            MemberExpression owner = expression.Expression as MemberExpression;
+            object target = owner != null ? GetValue(owner) : expression.Expression != null ? ((ConstantExpression)expression.Expression).Value : null;
+            PropertyInfo property = expression.Member as PropertyInfo;
+            return property != null ? property.GetValue(target, null) : ((FieldInfo)expression.Member).GetValue(target);
         }
 
         #endregion util
@@ -504,7 +514,7 @@ namespace Solvotor.Opf3.Linq {
 
             private List<string> _entities = new List<string>();
             private List<string> _joinedEntities = new List<string>();
-            private List<IDataParameter> _parameters = new List<IDataParameter>();
+            private IDbCommand _command;
 
             private StringBuilder _orderby = null;
             private StringBuilder _where = null;
@@ -535,6 +545,7 @@ namespace Solvotor.Opf3.Linq {
 
                 _persistentType = persistentType;
                 _storage = storage;
+                _command = storage.CreateCommand();
                 _bag = bag;
                 _queryType = queryType;
             }
@@ -636,8 +647,8 @@ namespace Solvotor.Opf3.Linq {
                 return _storage.GetValidEntityName(entity) + ".*";
             }
 
-            public List<IDataParameter> Parameters {
-                get { return _parameters; }
+            public IDbCommand Command {
+                get { return _command; }
             }
 
             /// <summary>
@@ -668,14 +679,8 @@ namespace Solvotor.Opf3.Linq {
                 if (_groupJoin != null && _groupJoin.Length > 0) builder.Append(" " + _groupJoin.ToString());
                 if (_where != null && _where.Length > 0) builder.Append(" WHERE " + _where.ToString());
                 if (_orderby != null && _orderby.Length > 0) builder.Append(" ORDER BY " + _orderby.ToString());
-                IDbCommand command = _storage.CreateCommand();
-                command.CommandText = builder.ToString();
-                // Parameters are attached in creation order, matching the names p0, p1, ….
-                foreach (IDataParameter parameter in Parameters) {
-                    command.Parameters.Add(parameter);
-                }
-
-                return new CompiledQuery(command, _queryType);
+                _command.CommandText = builder.ToString();
+                return new CompiledQuery(_command, _queryType);
             }
 
             #endregion properties

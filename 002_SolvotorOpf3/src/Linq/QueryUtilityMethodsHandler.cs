@@ -68,27 +68,9 @@ namespace Solvotor.Opf3.Linq
             }
             else if (collectionPara is MemberExpression)
             {
-                MemberExpression memberPara = (MemberExpression)collectionPara;
-                // Assumes the member hangs off a constant, which is how a captured local in a
-                // closure appears; a static member or nested access fails this cast.
-                ConstantExpression constantPara = (ConstantExpression)memberPara.Expression;
-
-                object instance = constantPara.Value != null ? constantPara.Value : null;
-
-                Array arrayValue = null;
-                PropertyInfo pi = memberPara.Member as PropertyInfo;
-                if (pi != null)
-                    arrayValue = (Array)(pi.GetValue(instance, null));
-
-                FieldInfo fi = memberPara.Member as FieldInfo;
-                if (fi != null)
-                    arrayValue = (Array)fi.GetValue(instance);
-                else if (pi == null)
-                    throw new NotImplementedException("Other types than methods, fields and properties can't be evaluated by the builder.");
-
                 // A null captured array makes CreateParametersFromArray throw
                 // ArgumentNullException.
-                collectionParameter = CreateParametersFromArray(arrayValue, args);
+                collectionParameter = CreateParametersFromArray((Array)args.GetValue((MemberExpression)collectionPara), args);
             }
 
             return String.Format("{0} in {1}", args.ProcessExpression(expression.Arguments[0]), collectionParameter);

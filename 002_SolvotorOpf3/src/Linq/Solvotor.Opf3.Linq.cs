@@ -34,19 +34,11 @@ namespace Solvotor.Opf3.Linq {
             }
         }
         /// <summary>
-        /// Reads a captured value straight from the closure object; the member's Expression must be
-        /// a ConstantExpression or the cast throws InvalidCastException.
+        /// Reads the current value of a member chain that starts at a captured or static value.
         /// </summary>
         public object GetValue(System.Linq.Expressions.MemberExpression memberExpression) {
             if (memberExpression == null) throw new System.ArgumentNullException("memberExpression");
-            object target = ((System.Linq.Expressions.ConstantExpression)memberExpression.Expression).Value;
-            System.Reflection.PropertyInfo property = memberExpression.Member as System.Reflection.PropertyInfo;
-            if (property != null) return property.GetValue(target, null); else {
-                System.Reflection.FieldInfo field = memberExpression.Member as System.Reflection.FieldInfo;
-                // A member that is neither property nor field yields null rather than an
-                // exception.
-                if (field != null) return field.GetValue(target); else return null;
-            }
+            return LinqQueryCommandBuilder.GetValue(memberExpression);
         }
     }
     public sealed class AnonymousTypeMappingProvider : Solvotor.Opf3.Mapping.Providers.ITypeMappingProvider {
