@@ -63,11 +63,15 @@ namespace System.Data.SqlClient
 		}
 	}
 
-	/// <summary>A command. "SELECT [DISTINCT] TOP n ..." is run as "SELECT [DISTINCT] ... LIMIT n".</summary>
+	/// <summary>
+	/// A command. "SELECT [DISTINCT] TOP n ..." is run as "SELECT [DISTINCT] ... LIMIT n", and
+	/// SCOPE_IDENTITY() as SQLite's last_insert_rowid().
+	/// </summary>
 	public sealed class SqlCommand : StandInCommand
 	{
 		private static readonly Regex SelectTop = new Regex(@"^(\s*SELECT\s+(?:DISTINCT\s+)?)TOP\s*(?:\(\s*(\d+|@\w+)\s*\)|(\d+|@\w+))\s+", RegexOptions.IgnoreCase);
 		private static readonly Regex TrailingSemicolons = new Regex(@"[\s;]*$");
+		private static readonly Regex ScopeIdentity = new Regex(@"\bSCOPE_IDENTITY\s*\(\s*\)", RegexOptions.IgnoreCase);
 
 		public SqlCommand()
 		{
@@ -89,6 +93,7 @@ namespace System.Data.SqlClient
 
 		private protected override string RewriteSql(string sql, SqliteCommand target, List<string> outputs)
 		{
+			sql = ScopeIdentity.Replace(sql, "last_insert_rowid()");
 			Match m = SelectTop.Match(sql);
 			if (!m.Success)
 				return sql;

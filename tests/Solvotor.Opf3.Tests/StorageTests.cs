@@ -1,8 +1,10 @@
 using System;
+using System.Data;
 using System.Linq;
 using Solvotor.Opf3.Query;
 using Solvotor.Opf3.Storages;
 using Solvotor.Opf3.Storages.MsSql;
+using Solvotor.Opf3.Storages.Oracle;
 using Xunit;
 
 namespace Solvotor.Opf3.Tests.Storages
@@ -25,6 +27,15 @@ namespace Solvotor.Opf3.Tests.Storages
 
 	public class StorageTests
 	{
+		private class LastConnection : OracleStorage
+		{
+			public IDbConnection Last;
+
+			public LastConnection() : base("Data Source=" + Db.NewFile()) { }
+
+			public override IDbConnection CreateConnection() { return Last = base.CreateConnection(); }
+		}
+
 		private static MsSqlStorage MsSql()
 		{
 			var storage = new MsSqlStorage("Data Source=" + Db.NewFile());
@@ -139,6 +150,43 @@ namespace Solvotor.Opf3.Tests.Storages
 			storage.Commit();
 			Assert.Equal("A,B,C", Items(storage));
 			Assert.Equal(ObjectStates.Inserted, context.GetObjectInfo(b).ObjectState);
+		}
+
+		[Fact]
+		public void MsSqlAutoNumbersAndSavePointsOracleClosesOnFailure()
+		{
+			var storage = new MsSqlStorage("Data Source=" + Db.NewFile());
+			storage.ExecuteCommand(new SqlQuery("CREATE TABLE Customer (Id INTEGER PRIMARY KEY, Name TEXT, Age INTEGER)"));
+			storage.ExecuteCommand(new SqlQuery("CREATE TABLE Orders (Id INTEGER PRIMARY KEY, CustomerId INTEGER, Total NUMERIC)"));
+			var context = new ObjectContext(storage);
+			var ann = new Customer { Name = "Ann" };
+			var bob = new Customer { Name = "Bob" };
+			ann.Orders.Add(new Order());
+			ann.Orders.Add(new Order());
+			bob.Orders.Add(new Order());
+			context.PersistChanges(ann, PersistDepths.FullObjectGraph);
+			context.PersistChanges(bob, PersistDepths.FullObjectGraph);
+			bob.Name = "Bo";
+			context.PersistChanges(bob, PersistDepths.Flat);
+			Assert.Equal("1,1,2", string.Join(",", new ObjectContext(storage).GetObjectSet<Order>(new ObjectQuery<Order>("SortBy Id")).Select(o => o.CustomerId)));
+
+			var transaction = (MsSqlTransaction)storage.StartTransaction();
+			var cy = new Customer { Name = "Cy" };
+			context.PersistChanges(cy, PersistDepths.Flat);
+			var point = transaction.CreateSavePoint("p");
+			cy.Age = 1;
+			context.PersistChanges(cy, PersistDepths.Flat);
+			transaction.Rollback(point);
+			context.PersistChanges(cy, PersistDepths.Flat);
+			transaction.Rollback(point);
+			Assert.Equal(ObjectStates.Inserted, context.GetObjectInfo(cy).ObjectState);
+			context.PersistChanges(cy, PersistDepths.Flat);
+			storage.Commit();
+			Assert.Equal("Ann0,Bo0,Cy1", Customers(storage));
+
+			var oracle = new LastConnection();
+			Assert.Throws<StorageException>(() => oracle.ExecuteCommand(new SqlQuery("DELETE FROM Nothing")));
+			Assert.Equal(ConnectionState.Closed, oracle.Last.State);
 		}
 
 		[Fact]

@@ -81,10 +81,13 @@ namespace Solvotor.Opf3.Storages
 			if (query == null)
 				throw new ArgumentNullException("query");
 
-			using (IDbCommand command = this.PrepareCommand(query.ToCompiledQuery(this)))
+			CompiledQuery compiledQuery = query.ToCompiledQuery(this);
+			using (IDbCommand command = this.PrepareCommand(compiledQuery))
 			{
 				try
 				{
+					if (compiledQuery.AutoNumberItems != null)
+						return command.ExecuteScalar();
 					command.ExecuteNonQuery();
 				}
 				finally

@@ -18,7 +18,7 @@ namespace Solvotor.Opf3.Storages.MsSql
         public MsSqlStorage(string connectionString)
             : base(connectionString)
         {
-            this.StorageCommandBuilders.Add(new SqlStorageCommandBuilder());
+            this.StorageCommandBuilders.Add(new MsSqlCommandBuilder());
             this.StorageCommandBuilders.Add(new SqlQueryCommandBuilder());
         }
         #endregion

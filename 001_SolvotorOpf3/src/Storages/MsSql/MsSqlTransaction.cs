@@ -107,8 +107,8 @@ namespace Solvotor.Opf3.Storages.MsSql
         /// <param name="savePoint">The save point.</param>
         public void Rollback(string savePoint)
         {
-            // The database is rolled back first. Savepoints are then popped newest first and their
-            // object infos rolled back. The named savepoint is popped as well.
+            // The database is rolled back first. The object infos of the named savepoint and of every
+            // later one are then rolled back, newest first; the later ones are popped, the named one kept.
             if (savePoint == null)
                 throw new ArgumentNullException("savePoint");
 
@@ -117,16 +117,18 @@ namespace Solvotor.Opf3.Storages.MsSql
             MsSqlSavePoint msSqlSavePoint;
 
             // Arbeite alle Savepoints ab bis zum angegebenen
-            while ((msSqlSavePoint = _savePoints.Pop()) != null)
+            while ((msSqlSavePoint = _savePoints.Peek()) != null)
             {
                 foreach (ObjectInfo oi in msSqlSavePoint.ObjectInfos)
                 {
                     RollbackObjectInfo(oi);
                 }
+                msSqlSavePoint.ObjectInfos.Clear();
 
                 // Savepoint
                 if (msSqlSavePoint.Name == savePoint)
                     break;
+                _savePoints.Pop();
             }
         }
         #endregion

@@ -76,7 +76,17 @@ namespace Solvotor.Opf3.Storages.Oracle
 
                 using (var cmd = PrepareCommand(cq))
                 {
-                    cmd.ExecuteNonQuery();
+                    try
+                    {
+                        cmd.ExecuteNonQuery();
+                    }
+                    finally
+                    {
+                        // While a transaction is active, the connection stays open because the
+                        // transaction still uses it.
+                        if (!this.IsTransactionActive)
+                            cmd.Connection.Close();
+                    }
 
                     // For inserts with auto-number items, the value of the first output parameter
                     // is returned. For every other query the result is null.
@@ -92,11 +102,6 @@ namespace Solvotor.Opf3.Storages.Oracle
                             }
                         }
                     }                    
-
-                    // While a transaction is active, the connection stays open because the
-                    // transaction still uses it.
-                    if (!this.IsTransactionActive)
-                        cmd.Connection.Close();
                 }
 
                 return obj;
