@@ -143,6 +143,8 @@ namespace Solvotor.Opf3
 			ObjectReader<T> reader = null;
 			if (this._cacheManager != null)
 				reader = this._cacheManager.GetObjectReader<T>(this, query);
+			if (reader != null)
+				reader.Context = this;
 
 			return reader ?? this._storage.ExecuteReader<T>(this, query);
 		}

@@ -175,7 +175,8 @@ namespace Solvotor.Opf3
 					transactionStorage.ActiveTransaction.Register(oi);
 
 				this._operations[obj] = operation;
-				object result = this._context.Storage.ExecuteCommand(this.GetQuery(obj, operation));
+				CompiledQuery query = this.GetQuery(obj, operation).ToCompiledQuery(this._context.Storage);
+				object result = query.Command.CommandText.Length == 0 ? null : this._context.Storage.ExecuteCommand(query);
 				if (operation == PersistentOperations.Insert && result != null)
 				{
 					foreach (IMemberInfo mi in mapping.Members.GetIdentifierMemberMappings())

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using Solvotor.Opf3.Mapping;
 
 namespace Solvotor.Opf3
 {
@@ -32,7 +33,8 @@ namespace Solvotor.Opf3
 		}
 
 		/// <summary>
-		/// A reader over objects that are loaded already, for cache managers.
+		/// A reader over objects that are loaded already, for cache managers; an object the context
+		/// has no state for is taken as loaded, with its current values.
 		/// </summary>
 		public ObjectReader(IEnumerable<T> objects)
 		{
@@ -40,6 +42,17 @@ namespace Solvotor.Opf3
 				throw new ArgumentNullException("objects");
 
 			this._objects = objects.GetEnumerator();
+		}
+
+		/// <summary>
+		/// The context a cache manager's reader hands its objects to.
+		/// </summary>
+		internal ObjectContext Context
+		{
+			set
+			{
+				this._context = value;
+			}
 		}
 
 		public bool Read()
@@ -50,6 +63,12 @@ namespace Solvotor.Opf3
 					return false;
 
 				this._current = this._objects.Current;
+				ObjectInfo oi = this._context.GetObjectInfo(this._current);
+				if (oi.ObjectState == ObjectStates.None)
+				{
+					oi.ObjectState = ObjectStates.Loaded;
+					oi.Values = ObjectContext.GetValues(this._current, TypeMapping.GetTypeMapping(this._current));
+				}
 				return true;
 			}
 

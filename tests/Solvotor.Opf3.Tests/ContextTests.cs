@@ -56,6 +56,16 @@ namespace Solvotor.Opf3.Tests.Context
 	}
 
 	[Persistent("Item")]
+	public class Tagged
+	{
+		[Field("Id", Identifier = true, AutoNumber = true)]
+		public long Id { get; set; }
+
+		[Field("Name", PersistBehaviours = PersistBehaviours.DontUpdate)]
+		public string Name { get; set; }
+	}
+
+	[Persistent("Item")]
 	public class Node
 	{
 		[Field("Id", Identifier = true, AutoNumber = true)]
@@ -296,7 +306,12 @@ namespace Solvotor.Opf3.Tests.Context
 			Assert.Equal("a5", Names(cs));
 			ctx.MarkForDeletion(k);
 			Assert.Throws<NotSupportedException>(() => ctx.PersistChanges(k, Flat));
-			Assert.Equal("a5", Names(cs));
+			var t = new Tagged { Name = "t" };
+			ctx.PersistChanges(t, Flat);
+			t.Name = "u";
+			ctx.PersistChanges(t, Flat);
+			Assert.False(ctx.IsModified(t, false));
+			Assert.Equal("a5t0", Names(cs));
 		}
 
 		[Fact]
@@ -330,7 +345,8 @@ namespace Solvotor.Opf3.Tests.Context
 		public void LoadingAsksTheCacheFirstAndBuildsThroughSelectorAndFactory()
 		{
 			var hooks = new Hooks();
-			var ctx = Ctx(NewDb("a", "b"));
+			string cs = NewDb("a", "b");
+			var ctx = Ctx(cs);
 			ctx.CacheManager = hooks;
 			ctx.PersistentFactory = hooks;
 			ctx.TypeSelector = hooks;
@@ -340,6 +356,11 @@ namespace Solvotor.Opf3.Tests.Context
 			hooks.Cached = new List<Item> { new Item { Name = "z" } };
 			Assert.Equal("z", ctx.GetObject<Item>(ById).Name);
 			Assert.Equal(4, hooks.Log.Count);
+			var other = new ObjectContext(ctx.Storage) { CacheManager = hooks };
+			hooks.Cached = set.ToList();
+			other.GetObject<Item>(ById).Name = "y";
+			other.PersistChanges(set[0], Flat);
+			Assert.Equal("y0b1", Names(cs));
 		}
 
 		[Fact]
@@ -424,6 +445,13 @@ namespace Solvotor.Opf3.Tests.Context
 			var row = Ctx(cs).GetObject<Stamped>(q);
 			Assert.Equal("b", row.Name);
 			Assert.Equal(2, row.Version);
+			var storage = (OracleStorage)first.Storage;
+			storage.StartTransaction();
+			one.Name = "d";
+			first.PersistChanges(one, Flat);
+			storage.Rollback();
+			first.PersistChanges(one, Flat);
+			Assert.Equal("d", Ctx(cs).GetObject<Stamped>(q).Name);
 		}
 
 		[Fact]

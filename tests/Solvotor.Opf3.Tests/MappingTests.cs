@@ -17,9 +17,14 @@ namespace Solvotor.Opf3.Tests.Queries
 		public string B { get; set; }
 
 		[Field("Label")]
-		public string Text { get; set; }
+		public virtual string Text { get; set; }
 
 		public string Note { get; set; }
+	}
+
+	public class SubPair : Pair
+	{
+		public override string Text { get; set; }
 	}
 
 	public class Plain
@@ -36,6 +41,7 @@ namespace Solvotor.Opf3.Tests.Queries
 			TypeMapping mapping = TypeMapping.GetTypeMapping(typeof(Pair));
 			Assert.Equal("QPair", mapping.PersistentAttribute.Entity);
 			Assert.Equal(new[] { "A", "B", "Text" }, mapping.Members.Select(m => m.Name).OrderBy(n => n).ToArray());
+			Assert.Equal(new[] { "A", "B", "Text" }, TypeMapping.GetTypeMapping(typeof(SubPair)).Members.Select(m => m.Name).OrderBy(n => n).ToArray());
 			Assert.Equal(new[] { "KeyA", "KeyB" }, mapping.Members.GetIdentifierMemberMappings().Select(m => m.FieldAttribute.FieldName).OrderBy(n => n).ToArray());
 			Assert.Null(mapping.Members.GetMemberInfoByName("Note"));
 		}

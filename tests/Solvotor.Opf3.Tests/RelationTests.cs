@@ -93,7 +93,7 @@ namespace Solvotor.Opf3.Tests.Relations
 		public string Title { get; set; }
 
 		[Relation("Id = CourseId", WeakPersistent = typeof(RLink), WeakRelatedProperties = "Id = StudentId")]
-		public ObjectListHolder<RStudent> Students { get; } = new ObjectListHolder<RStudent>(new List<RStudent>());
+		public ObjectListHolder<RStudent> Students { get; } = new ObjectListHolder<RStudent>(new ObjectSet<RStudent>());
 	}
 
 	[Persistent("RLink")]
@@ -276,6 +276,11 @@ namespace Solvotor.Opf3.Tests.Relations
 			math2.Students.Value.Add(new RStudent { Name = "Cy" });
 			x.PersistChanges(math2, PersistDepths.FirstLevel);
 			Assert.Equal(3, Count<RLink>(s, "CourseId = {0}", math.Id));
+			math2.Students.Value.RemoveAt(2);
+			x.PersistChanges(math2, PersistDepths.FirstLevel);
+			Assert.False(x.IsModified(math2, true));
+			math2.Students.Invalidate();
+			Assert.False(x.IsModified(math2, true));
 
 			ann2.Courses.Value.Remove(ann2.Courses.Value.First(t => t.Title == "Art"));
 			x.PersistChanges(ann2, PersistDepths.FirstLevel);

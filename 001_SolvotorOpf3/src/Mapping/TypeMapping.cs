@@ -29,12 +29,14 @@ namespace Solvotor.Opf3.Mapping
 
 			List<IMemberInfo> members = new List<IMemberInfo>();
 			List<IRelationInfo> relations = new List<IRelationInfo>();
+			HashSet<string> properties = new HashSet<string>();
 			for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
 			{
 				foreach (System.Reflection.MemberInfo member in t.GetMembers(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
 					Type memberType = member is PropertyInfo ? ((PropertyInfo)member).PropertyType : member is FieldInfo ? ((FieldInfo)member).FieldType : null;
-					if (memberType == null || (member is PropertyInfo && ((PropertyInfo)member).GetIndexParameters().Length > 0))
+					// A property overridden in a subclass is mapped there only.
+					if (memberType == null || (member is PropertyInfo && (((PropertyInfo)member).GetIndexParameters().Length > 0 || !properties.Add(member.Name))))
 						continue;
 
 					if (typeof(ObjectHolderBase).IsAssignableFrom(memberType))

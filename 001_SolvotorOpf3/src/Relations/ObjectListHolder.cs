@@ -171,6 +171,7 @@ namespace Solvotor.Opf3.Relations
 			// Link rows are not rewritten when the parent itself was deleted.
 			if (isWeakCollection && context.GetObjectInfo(this.Parent).ObjectState != ObjectStates.Deleted)
 				ObjectHolderUtility.SaveManyToMany<T>(list, this.RelationAttribute, this.Parent, context);
+			this.ClearRemovedList();
 		}
 
 		internal override void ConnectPropertiesInChildObjects()
@@ -203,6 +204,16 @@ namespace Solvotor.Opf3.Relations
 			return false;
 		}
 
+		/// <summary>
+		/// An ObjectSet keeps the objects removed from it; the holder leaves none pending.
+		/// </summary>
+		private void ClearRemovedList()
+		{
+			ObjectSet<T> set = this.ManagedObject as ObjectSet<T>;
+			if (set != null)
+				set.RemovedList.Clear();
+		}
+
 		internal override bool HasRemovedObjects()
 		{
 			// Only an ObjectSet tracks removed objects; any other list always reports none
@@ -225,6 +236,7 @@ namespace Solvotor.Opf3.Relations
 			// reload into.
 			IList<T> list = (IList<T>)this.ManagedObject;
 			list.Clear();
+			this.ClearRemovedList();
 
 			base.Invalidate();
 		}

@@ -183,6 +183,9 @@ namespace Solvotor.Opf3.Storages
 						sql.Append(sql.Length > length ? ", " : string.Empty).Append(storage.GetValidFieldName(mi.FieldAttribute.FieldName))
 							.Append(" = ").Append(AddParameter(storage, command, mi.GetValue(obj), mi.MemberType));
 					}
+					// With nothing to set there is no update: the empty text is not run.
+					if (sql.Length == length)
+						return string.Empty;
 					this.WriteIdentifierCondition(storage, mapping, obj, sql, command);
 					break;
 				case QueryTypes.Delete:

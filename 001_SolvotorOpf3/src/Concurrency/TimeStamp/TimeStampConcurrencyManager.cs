@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Solvotor.Opf3.Mapping;
 using Solvotor.Opf3.Query;
 
@@ -6,8 +7,9 @@ namespace Solvotor.Opf3.Concurrency.TimeStamp
 {
 	/// <summary>
 	/// Fails the update or delete of an object whose row changed since the object was loaded: the
-	/// member marked with TimeStampAttribute must still hold the stored value. Each insert and
-	/// update writes a new value: the next number, a new Guid or the current time.
+	/// row must still hold the value of the member marked with TimeStampAttribute that was last
+	/// loaded or stored. Each insert and update writes a new value: the next number, a new Guid or
+	/// the current time.
 	/// </summary>
 	public sealed class TimeStampConcurrencyManager : IConcurrencyManager
 	{
@@ -53,7 +55,8 @@ namespace Solvotor.Opf3.Concurrency.TimeStamp
 		}
 
 		/// <summary>
-		/// Reads the object's row again, in a context of its own, and compares the timestamps.
+		/// Reads the object's row again, in a context of its own, and compares the timestamps; the
+		/// object's own may be a new one that a failed persist never stored.
 		/// </summary>
 		private static void CheckTimeStamp(object obj, ConcurrencyManagerEventArgs e)
 		{
@@ -61,11 +64,12 @@ namespace Solvotor.Opf3.Concurrency.TimeStamp
 			if (mi == null)
 				return;
 
+			object stored = e.ObjectInfo.Values[new List<IMemberInfo>(TypeMapping.GetTypeMapping(obj).Members).IndexOf(mi)];
 			ObjectContext context = new ObjectContext(e.Context.Storage);
 			using (ObjectReader<object> reader = context.GetObjectReader<object>(Expression.CreateLoadExpression(obj)))
 			{
 				reader.FetchingStorageRecord += (sender, args) => args.PersistentType = obj.GetType();
-				if (!reader.Read() || !object.Equals(mi.GetValue(reader.Current), mi.GetValue(obj)))
+				if (!reader.Read() || !object.Equals(mi.GetValue(reader.Current), stored))
 					throw new InvalidOperationException("The row of the object was changed or deleted since the object was loaded.");
 			}
 		}
