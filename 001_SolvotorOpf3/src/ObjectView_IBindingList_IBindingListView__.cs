@@ -284,13 +284,16 @@ namespace Solvotor.Opf3
                 // Parsing comes first, so an invalid string throws before _sort or _sorted change.
                 _listSortDescription = ParseSortString(value);
                 _sort = value;
-                _sorted = true;
+                _sorted = _listSortDescription.Count > 0;
                 // The sort moves the pending AddNew item, so it is ended and CancelNew removes nothing.
                 ((ICancelAddNew)this).EndNew(_addNewPos);
 
                 // List<T>.Sort is not stable. Items equal on every sort column may change their
-                // relative order.
-                _list.Sort(new PropertyComparer(_listSortDescription));
+                // relative order. An empty sort puts the view back in the set's order.
+                if (_sorted)
+                    _list.Sort(new PropertyComparer(_listSortDescription));
+                else
+                    _list = new List<T>(_innerList);
 
                 // A Reset with index -1 makes bound controls reread the whole list.
                 OnListChanged(new ListChangedEventArgs(ListChangedType.Reset, -1));

@@ -146,11 +146,16 @@ namespace Solvotor.Opf3.Tests.Linq
 			Assert.Equal("Bob,", Names(people.Where(p => QueryUtility.In(p.Age, 40, 50))));
 			object[] ages = { 30 };
 			Assert.Equal("Ann,Dana", Names(people.Where(p => QueryUtility.In(p.Age, ages))));
+			object[] noAges = { };
+			Assert.Empty(people.Where(p => QueryUtility.In(p.Age, noAges)));
+			Assert.DoesNotContain("()", people.Where(p => QueryUtility.In(p.Age, noAges)).ToString());
 			Assert.Equal("Bob", Names(people.Where(p => p.Name.Contains("o"))));
 			Assert.Equal("Ann", Names(people.Where(p => p.Name.StartsWith("A"))));
 			string end = "n";
 			Assert.Equal("Ann", Names(people.Where(p => p.Name.EndsWith(end))));
 			Assert.Equal("Bob,Dana", Names(people.Where(p => !p.Name.StartsWith("A"))));
+			string none = null;
+			Assert.Throws<NotSupportedException>(() => people.Where(p => p.Name.Contains(none)).GetObjectSet());
 		}
 
 		private static int MaxAge = 35;

@@ -144,6 +144,8 @@ namespace Solvotor.Opf3.Tests.Storages
 			Assert.Equal(ObjectStates.Inserted, context.GetObjectInfo(a).ObjectState);
 			Assert.True(context.IsModified(a, false));
 			Assert.Equal(ObjectStates.None, context.GetObjectInfo(b).ObjectState);
+			((System.Data.SqlClient.SqlTransaction)transaction.InnerTransaction).Save("outside");
+			transaction.Rollback("outside");
 
 			context.PersistChanges(b, PersistDepths.Flat);
 			context.PersistChanges(c, PersistDepths.Flat);

@@ -404,7 +404,8 @@ namespace Solvotor.Opf3.Linq {
             // The Methodcall takes no params
             if (expression.Arguments.Count == 0) {
                 ConstantExpression constantExpression = ((ConstantExpression)expression.Object);
-                object obj = constantExpression.Value;
+                // A static method has no object to call it on.
+                object obj = constantExpression != null ? constantExpression.Value : null;
                 return AddParameter(expression.Method.Invoke(obj, null), expression.Type, builder, value);
             }
             // the methodcall takes one parameter;

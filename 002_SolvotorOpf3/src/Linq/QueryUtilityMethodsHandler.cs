@@ -72,6 +72,12 @@ namespace Solvotor.Opf3.Linq
                 // ArgumentNullException.
                 collectionParameter = CreateParametersFromArray((Array)args.GetValue((MemberExpression)collectionPara), args);
             }
+            else
+                throw new NotSupportedException("The items of In must be an array written inline or a captured array.");
+
+            // An empty list matches no row, and most databases reject "in ()".
+            if (collectionParameter == "()")
+                return "(1 = 0)";
 
             return String.Format("{0} in {1}", args.ProcessExpression(expression.Arguments[0]), collectionParameter);
         }

@@ -34,8 +34,8 @@ namespace Solvotor.Opf3.Linq
 			if (expression.Object != null)
 				builder.Append(args.ProcessExpression(expression.Object));
 
-			// The argument is either a literal or a captured member; any other expression leaves
-			// the value null, so the pattern is built from the wildcards alone.
+			// The argument is either a literal or a captured member; any other expression, or a
+			// null value, would leave a pattern of wildcards alone, so it throws.
 			ConstantExpression constantExpression = expression.Arguments[0] as ConstantExpression;
 			string parameterValue = null;
 
@@ -50,6 +50,9 @@ namespace Solvotor.Opf3.Linq
 				if (value != null)
 					parameterValue = value.ToString();
 			}
+
+			if (parameterValue == null)
+				throw new NotSupportedException("The argument of " + expression.Method.Name + " must be a literal or a captured value that is not null.");
 
 			switch (expression.Method.Name)
 			{

@@ -109,6 +109,7 @@ namespace Solvotor.Opf3.Storages.MsSql
         {
             // The database is rolled back first. The object infos of the named savepoint and of every
             // later one are then rolled back, newest first; the later ones are popped, the named one kept.
+            // A name that is not on the stack rolls back all of them and keeps the root.
             if (savePoint == null)
                 throw new ArgumentNullException("savePoint");
 
@@ -126,7 +127,7 @@ namespace Solvotor.Opf3.Storages.MsSql
                 msSqlSavePoint.ObjectInfos.Clear();
 
                 // Savepoint
-                if (msSqlSavePoint.Name == savePoint)
+                if (msSqlSavePoint.Name == savePoint || _savePoints.Count == 1)
                     break;
                 _savePoints.Pop();
             }
