@@ -2,8 +2,6 @@ using System;
 using System.Reflection;
 using System.Linq.Expressions;
 using Expression = System.Linq.Expressions.Expression;
-using System.Collections.Generic;
-using Solvotor.Opf3;
 using Solvotor.Opf3.Query;
 using Solvotor.Opf3.Linq;
 using Solvotor.Opf3.Mapping;
@@ -79,8 +77,7 @@ namespace Solvotor.Opf3
 			if (keySelector == null) throw new ArgumentNullException("keySelector");
 
 			LinqQuery<TSource> result = source.Clone<TSource>();
-			List<OrderByExpression> orderBy = result.Expressions.OrderBy;
-			orderBy.Add(
+			result.Expressions.OrderBy.Add(
 				new OrderByExpression(
 					Expression.Call(
 						((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TKey)),
@@ -101,15 +98,14 @@ namespace Solvotor.Opf3
 			if (keySelector == null) throw new ArgumentNullException("keySelector");
 
 			LinqQuery<TSource> result = source.Clone<TSource>();
-			List<OrderByExpression> orderBy = result.Expressions.OrderBy;
-			orderBy.Add(
+			result.Expressions.OrderBy.Add(
 				new OrderByExpression(
 					Expression.Call(
 						((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TKey)),
 						Expression.Constant(source),
 						Expression.Quote(keySelector)
 					),
-								SortDirections.Descending
+					SortDirections.Descending
 				)
 			);
 
@@ -122,15 +118,14 @@ namespace Solvotor.Opf3
 			if (keySelector == null) throw new ArgumentNullException("keySelector");
 
 			LinqQuery<TSource> result = source.Clone<TSource>();
-			List<OrderByExpression> orderBy = result.Expressions.OrderBy;
-			orderBy.Add(
+			result.Expressions.OrderBy.Add(
 				new OrderByExpression(
 					Expression.Call(
 						((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TKey)),
 						Expression.Constant(source),
 						Expression.Quote(keySelector)
 					),
-								SortDirections.Ascending
+					SortDirections.Ascending
 				)
 			);
 
@@ -143,15 +138,14 @@ namespace Solvotor.Opf3
 			if (keySelector == null) throw new ArgumentNullException("keySelector");
 
 			LinqQuery<TSource> result = source.Clone<TSource>();
-			List<OrderByExpression> orderBy = result.Expressions.OrderBy;
-			orderBy.Add(
+			result.Expressions.OrderBy.Add(
 				new OrderByExpression(
 					Expression.Call(
 						((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TKey)),
 						Expression.Constant(source),
 						Expression.Quote(keySelector)
 					),
-								SortDirections.Descending
+					SortDirections.Descending
 				)
 			);
 
@@ -215,9 +209,8 @@ namespace Solvotor.Opf3
 			if (resultSelector == null) throw new ArgumentNullException("resultSelector");
 
 			LinqQuery<TResult> query = source.Clone<TResult>();
-			ExpressionsBag bag = query.Expressions;
 			// Only one SelectMany and one Select are kept; calling again replaces the earlier one.
-			bag.SelectMany =
+			query.Expressions.SelectMany =
 				Expression.Call(
 					((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TCollection), typeof(TResult)),
 					Expression.Constant(source),
@@ -234,8 +227,7 @@ namespace Solvotor.Opf3
 			if (selector == null) throw new ArgumentNullException("selector");
 
 			LinqQuery<TResult> query = source.Clone<TResult>();
-			ExpressionsBag bag = query.Expressions;
-			bag.Select =
+			query.Expressions.Select =
 				Expression.Call(
 					((MethodInfo)MethodInfo.GetCurrentMethod()).MakeGenericMethod(typeof(TSource), typeof(TResult)),
 					Expression.Constant(source),

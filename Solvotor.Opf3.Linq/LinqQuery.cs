@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using Expression = System.Linq.Expressions.Expression;
 using Solvotor.Opf3.Query;
 using Solvotor.Opf3.Storages;
-using Solvotor.Opf3.Linq;
 using System.Data;
 
 namespace Solvotor.Opf3.Linq {
@@ -64,7 +63,7 @@ namespace Solvotor.Opf3.Linq {
 
         #region IQuery Members
         /// <summary>
-        /// Converts the LingQuery to a CompiledQuery instance which is uses by storage backends to
+        /// Converts the LinqQuery to a CompiledQuery instance which is uses by storage backends to
         /// generate a valid SQL statement.
         /// </summary>
         /// <param name="storage"></param>

@@ -9,7 +9,6 @@ using System.Data;
 using Solvotor.Opf3.Storages;
 using Solvotor.Opf3.Query;
 using Solvotor.Opf3.Mapping;
-using System.Data.SqlClient;
 
 namespace Solvotor.Opf3.Linq {
     /// <summary>
@@ -129,18 +128,15 @@ namespace Solvotor.Opf3.Linq {
                 // the Command is created.
                 SqlBuilder builder = new SqlBuilder(storage, bag, persistentType, queryType);
 
-                Expression expression;
                 // Each join is translated into its own StringBuilder, and the results are appended
                 // one after another with no separator. The five-argument join translation already
                 // ends each fragment with a space.
                 foreach (Expression joinExpression in bag.Join) {
-                    expression = joinExpression;
-                    builder.Join.Append(ProcessExpression(expression, builder, new StringBuilder()));
+                    builder.Join.Append(ProcessExpression(joinExpression, builder, new StringBuilder()));
                 }
 
                 // GroupJoin is used for left joins:
                 foreach (Expression joinExpression in bag.GroupJoin) {
-                    expression = joinExpression;
                     // A group join is only accepted together with a SelectMany call; any other
                     // group join reaches the throw below.
                     if (bag.SelectMany != null) {
@@ -155,7 +151,7 @@ namespace Solvotor.Opf3.Linq {
                             // InLeftJoin is read by the five-argument join translation. It is set
                             // only around this call and reset right after, so it never leaks into
                             // the next group join.
-                            builder.GroupJoin.Append(ProcessExpression(expression, builder, new StringBuilder()));
+                            builder.GroupJoin.Append(ProcessExpression(joinExpression, builder, new StringBuilder()));
                             builder.InLeftJoin = false;
                             continue;
                         }
@@ -166,10 +162,9 @@ namespace Solvotor.Opf3.Linq {
                 // Several where calls are combined with " and ". Every binary fragment is already
                 // wrapped in parentheses, so operator precedence between them is kept.
                 foreach (Expression whereExpression in bag.Where) {
-                    expression = whereExpression;
                     if (builder.Where.Length > 0)
                         builder.Where.Append(" and ");
-                    builder.Where.Append(ProcessExpression(expression, builder, new StringBuilder()));
+                    builder.Where.Append(ProcessExpression(whereExpression, builder, new StringBuilder()));
                 }
 
                 // Sort keys keep the order in which they were added. For example, two keys give "a
@@ -403,7 +398,7 @@ namespace Solvotor.Opf3.Linq {
             }
             // The Methodcall takes no params
             if (expression.Arguments.Count == 0) {
-                ConstantExpression constantExpression = ((ConstantExpression)expression.Object);
+                ConstantExpression constantExpression = (ConstantExpression)expression.Object;
                 // A static method has no object to call it on.
                 object obj = constantExpression != null ? constantExpression.Value : null;
                 return AddParameter(expression.Method.Invoke(obj, null), expression.Type, builder, value);
@@ -511,13 +506,13 @@ namespace Solvotor.Opf3.Linq {
 
             private SqlStorageBase _storage;
             private bool _joinedEntityIsAdded = false;
-            private bool _isLeftJoin = false;
+            private bool _inLeftJoin = false;
 
             private List<string> _entities = new List<string>();
             private List<string> _joinedEntities = new List<string>();
             private IDbCommand _command;
 
-            private StringBuilder _orderby = null;
+            private StringBuilder _orderBy = null;
             private StringBuilder _where = null;
             private StringBuilder _groupJoin = null;
             private StringBuilder _join = null;
@@ -562,7 +557,7 @@ namespace Solvotor.Opf3.Linq {
             }
 
             public StringBuilder OrderBy {
-                get { return _orderby ?? (_orderby = new StringBuilder()); }
+                get { return _orderBy ?? (_orderBy = new StringBuilder()); }
             }
 
             public StringBuilder Where {
@@ -622,8 +617,8 @@ namespace Solvotor.Opf3.Linq {
             }
 
             public bool InLeftJoin {
-                get { return _isLeftJoin; }
-                set { _isLeftJoin = value; }
+                get { return _inLeftJoin; }
+                set { _inLeftJoin = value; }
             }
 
             private string GetEntitiesString() {
@@ -679,7 +674,7 @@ namespace Solvotor.Opf3.Linq {
                 if (_join != null && _join.Length > 0) builder.Append(" " + _join.ToString());
                 if (_groupJoin != null && _groupJoin.Length > 0) builder.Append(" " + _groupJoin.ToString());
                 if (_where != null && _where.Length > 0) builder.Append(" WHERE " + _where.ToString());
-                if (_orderby != null && _orderby.Length > 0) builder.Append(" ORDER BY " + _orderby.ToString());
+                if (_orderBy != null && _orderBy.Length > 0) builder.Append(" ORDER BY " + _orderBy.ToString());
                 _command.CommandText = builder.ToString();
                 return new CompiledQuery(_command, _queryType);
             }

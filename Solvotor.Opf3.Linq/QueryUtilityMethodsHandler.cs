@@ -60,26 +60,26 @@ namespace Solvotor.Opf3.Linq
         {
             // An inline array goes through the normal expression processing; a captured array
             // variable is read by reflection and expanded into one parameter per element.
-            Expression collectionPara = expression.Arguments[1];
-            string collectionParameter = null;
-            if (collectionPara is NewArrayExpression)
+            Expression items = expression.Arguments[1];
+            string itemList = null;
+            if (items is NewArrayExpression)
             {
-                collectionParameter = args.ProcessExpression(collectionPara);
+                itemList = args.ProcessExpression(items);
             }
-            else if (collectionPara is MemberExpression)
+            else if (items is MemberExpression)
             {
                 // A null captured array makes CreateParametersFromArray throw
                 // ArgumentNullException.
-                collectionParameter = CreateParametersFromArray((Array)args.GetValue((MemberExpression)collectionPara), args);
+                itemList = CreateParametersFromArray((Array)args.GetValue((MemberExpression)items), args);
             }
             else
                 throw new NotSupportedException("The items of In must be an array written inline or a captured array.");
 
             // An empty list matches no row, and most databases reject "in ()".
-            if (collectionParameter == "()")
+            if (itemList == "()")
                 return "(1 = 0)";
 
-            return String.Format("{0} in {1}", args.ProcessExpression(expression.Arguments[0]), collectionParameter);
+            return String.Format("{0} in {1}", args.ProcessExpression(expression.Arguments[0]), itemList);
         }
 
         private string HandleOverlapsMethod(MethodCallExpression expression, MethodHandlerArgs args)

@@ -48,9 +48,8 @@ namespace Solvotor.Opf3.Linq {
             // classes too, to other mapping providers.
             if (!Solvotor.Opf3.Mapping.TypeMapping.IsAnonymous(type)) return null; else {
                 PersistentAttribute attribute = new PersistentAttribute();
-                // Rights is set to the single flag value 1, which is how this mapping marks
-                // anonymous types as read-only.
-                attribute.Rights = (PersistentRights)1;
+                // Anonymous types are read-only: they may only be loaded.
+                attribute.Rights = PersistentRights.Load;
                 return attribute;
             }
         }

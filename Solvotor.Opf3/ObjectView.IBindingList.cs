@@ -386,63 +386,63 @@ namespace Solvotor.Opf3
 
             // ReflectPropertyDescriptor is not public, so it is looked up by name. CreateInstance
             // below relies on its constructor taking the seven arguments passed.
-            Type sortPropertyListType = Assembly.GetAssembly(typeof(PropertyDescriptor)).
+            Type descriptorType = Assembly.GetAssembly(typeof(PropertyDescriptor)).
                 GetType("System.ComponentModel.ReflectPropertyDescriptor");                
 
             string[] sorts = value.Split(',');
 
-            ListSortDescription[] ls = new ListSortDescription[sorts.Length];
+            ListSortDescription[] descriptions = new ListSortDescription[sorts.Length];
 
             for (int i = 0; i < sorts.Length; i++)
             {
-                string mvalue = sorts[i].Trim();
-                int len = mvalue.Length;
+                string propertyName = sorts[i].Trim();
+                int len = propertyName.Length;
                 ListSortDirection direction = ListSortDirection.Ascending;
 
                 // The length checks require at least one character before the suffix, for example
                 // "A ASC" (5) or "A DESC" (6).
-                if (len >= 5 && string.Compare(mvalue, len - 4, " ASC", 0, 4, StringComparison.OrdinalIgnoreCase) == 0)
-                    mvalue = mvalue.Substring(0, len - 4).Trim();
-                else if (len >= 6 && string.Compare(mvalue, len - 5, " DESC", 0, 5, StringComparison.OrdinalIgnoreCase) == 0)
+                if (len >= 5 && string.Compare(propertyName, len - 4, " ASC", 0, 4, StringComparison.OrdinalIgnoreCase) == 0)
+                    propertyName = propertyName.Substring(0, len - 4).Trim();
+                else if (len >= 6 && string.Compare(propertyName, len - 5, " DESC", 0, 5, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     direction = ListSortDirection.Descending;
-                    mvalue = mvalue.Substring(0, len - 5).Trim();
+                    propertyName = propertyName.Substring(0, len - 5).Trim();
                 }
 
                 // "[Name]" becomes "Name". "[Name" without the closing bracket throws.
-                if (mvalue.StartsWith("[", StringComparison.Ordinal))
+                if (propertyName.StartsWith("[", StringComparison.Ordinal))
                 {
-                    if (!mvalue.EndsWith("]", StringComparison.Ordinal))
-                        throw new ArgumentException(string.Format("If the property name '{0}' starts with a [ it must also end with a ]", mvalue));
+                    if (!propertyName.EndsWith("]", StringComparison.Ordinal))
+                        throw new ArgumentException(string.Format("If the property name '{0}' starts with a [ it must also end with a ]", propertyName));
 
-                    mvalue = mvalue.Substring(1, mvalue.Length - 2);
+                    propertyName = propertyName.Substring(1, propertyName.Length - 2);
                 }
 
                 // Only instance properties without index parameters match, whether public or not.
                 // Indexers are never found.
-                PropertyInfo pinfo = typeof(T).GetProperty(mvalue,
+                PropertyInfo pinfo = typeof(T).GetProperty(propertyName,
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                     null, null, new Type[0], null);
 
                 if (pinfo == null)
-                    throw new ArgumentException(string.Format("Property '{0}' not found.", mvalue));
+                    throw new ArgumentException(string.Format("Property '{0}' not found.", propertyName));
 
                 // The descriptor constructor expects Attribute[], not object[].
                 object[] temp = pinfo.GetCustomAttributes(true);
                 Attribute[] attrs = new Attribute[temp.Length];
                 Array.Copy(temp, attrs, temp.Length);
 
-                PropertyDescriptor prop = (PropertyDescriptor)Activator.CreateInstance(sortPropertyListType, BindingFlags.Instance |
+                PropertyDescriptor prop = (PropertyDescriptor)Activator.CreateInstance(descriptorType, BindingFlags.Instance |
                     BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { 
-                        typeof(T), mvalue, pinfo.PropertyType, 
+                        typeof(T), propertyName, pinfo.PropertyType, 
                         pinfo, pinfo.GetGetMethod(true),
                         pinfo.GetSetMethod(true),
                         attrs }, null);
 
-                ls[i] = new ListSortDescription(prop, direction);
+                descriptions[i] = new ListSortDescription(prop, direction);
             }
 
-            return new ListSortDescriptionCollection(ls);
+            return new ListSortDescriptionCollection(descriptions);
         }
 
         /// <summary>

@@ -63,9 +63,9 @@ namespace Solvotor.Opf3.Query
             ObjectExpression oe = new ObjectExpression(QueryTypes.Load, typeMapping.PersistentType, persistentAttribute);
             oe.Items.Add(new OPathParser.OEWhereCondition());
 
-            OPathParser.OEItem woc = oe.Items[0];
+            OPathParser.OEItem whereCondition = oe.Items[0];
 
-            OPathParser.OECondition lastOcWhere;
+            OPathParser.OECondition condition;
 
             object value;
 
@@ -74,16 +74,16 @@ namespace Solvotor.Opf3.Query
                 //Get proper values
                 value = mi.GetValue(obj);
 
-                lastOcWhere = new OPathParser.OECondition();
-                lastOcWhere.Items.Add(new OPathParser.OEMember(mi.Name, mi.FieldAttribute, persistentAttribute));
-                lastOcWhere.Items.Add(new OPathParser.OEComparer("="));
-                lastOcWhere.Items.Add(new OPathParser.OEParameter(value, mi.MemberType));
+                condition = new OPathParser.OECondition();
+                condition.Items.Add(new OPathParser.OEMember(mi.Name, mi.FieldAttribute, persistentAttribute));
+                condition.Items.Add(new OPathParser.OEComparer("="));
+                condition.Items.Add(new OPathParser.OEParameter(value, mi.MemberType));
 
-                //somehow exist more then one conditions
-                if (woc.Items.Count >0)
-                    woc.Items.Add(new OPathParser.OEConcat("And"));
+                // Conditions after the first are joined by And.
+                if (whereCondition.Items.Count > 0)
+                    whereCondition.Items.Add(new OPathParser.OEConcat("And"));
 
-                woc.Items.Add(lastOcWhere);
+                whereCondition.Items.Add(condition);
             }            
 
             return oe;

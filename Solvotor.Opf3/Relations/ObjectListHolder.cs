@@ -180,8 +180,8 @@ namespace Solvotor.Opf3.Relations
 			if (this.ManagedObject == null)
 				return;
 
-			IList<T> set = (IList<T>)this.ManagedObject;
-			foreach (object obj in set)
+			IList<T> list = (IList<T>)this.ManagedObject;
+			foreach (object obj in list)
 			{
 				this.UpdateConnectedProperty(obj);
 			}
@@ -194,8 +194,8 @@ namespace Solvotor.Opf3.Relations
 			if (this.ManagedObject == null)
 				return false;
 
-			IList<T> set = (IList<T>)this.ManagedObject;
-			foreach (T obj in set)
+			IList<T> list = (IList<T>)this.ManagedObject;
+			foreach (T obj in list)
 			{
 				if (context.IsModified(obj, true))
 					return true;

@@ -21,7 +21,7 @@ namespace Solvotor.Opf3.Storages.Oracle
         private const int _indexViolation = 1;
         private const int _indexViolation2 = -2146232008;
 
-        private string _sequenceformat = "{0}Sequence";
+        private string _sequenceFormat = "{0}Sequence";
         
 		#region Constructor
         /// <summary>
@@ -60,7 +60,7 @@ namespace Solvotor.Opf3.Storages.Oracle
         /// <summary>
         /// Null is rejected.
         /// </summary>
-        public string SequenceFormat { get { return _sequenceformat; } set { if (value == null) throw new ArgumentNullException("value"); else _sequenceformat= value; } }
+        public string SequenceFormat { get { return _sequenceFormat; } set { if (value == null) throw new ArgumentNullException("value"); else _sequenceFormat= value; } }
         #region ExecuteCommand
         public override object ExecuteCommand(Query.IQuery query)
         {
@@ -106,35 +106,35 @@ namespace Solvotor.Opf3.Storages.Oracle
 
                 return obj;
             }
-            catch (System.Data.OracleClient.OracleException odbcException)
+            catch (System.Data.OracleClient.OracleException oracleException)
             {
                 //Integrity restrictions violated
-                if (odbcException.ErrorCode == _constraintError)
+                if (oracleException.ErrorCode == _constraintError)
                 {
-                    throw new StorageConstraintException(odbcException.Message, odbcException, query);
+                    throw new StorageConstraintException(oracleException.Message, oracleException, query);
                 }
 
                 //Foreign key violated
-                if (odbcException.ErrorCode == _foreignKeyViolation1 || odbcException.ErrorCode == _foreignKeyViolation2)
+                if (oracleException.ErrorCode == _foreignKeyViolation1 || oracleException.ErrorCode == _foreignKeyViolation2)
                 {
-                    throw new ForeignKeyViolationException(odbcException.Message, odbcException, query);
+                    throw new ForeignKeyViolationException(oracleException.Message, oracleException, query);
                 }
 
                 //Primary key violated
-                if (odbcException.ErrorCode == _primaryKeyViolation)
+                if (oracleException.ErrorCode == _primaryKeyViolation)
                 {
-                    throw new PrimaryKeyViolationException(odbcException.Message, odbcException, query);
+                    throw new PrimaryKeyViolationException(oracleException.Message, oracleException, query);
                 }
 
                 //Index violated
-                if (odbcException.ErrorCode == _indexViolation || odbcException.ErrorCode == _indexViolation2)
+                if (oracleException.ErrorCode == _indexViolation || oracleException.ErrorCode == _indexViolation2)
                 {
-                    throw new IndexViolationException(odbcException.Message, odbcException, query);
+                    throw new IndexViolationException(oracleException.Message, oracleException, query);
                 }
 
                 // Unmapped codes become a plain StorageException. The original is kept as the
                 // inner exception.
-                throw new StorageException(odbcException.Message, odbcException, query);
+                throw new StorageException(oracleException.Message, oracleException, query);
             }
         }
         #endregion
@@ -151,10 +151,10 @@ namespace Solvotor.Opf3.Storages.Oracle
             {
                 return base.ExecuteReader<T>(context, query);
             }
-            catch (System.Data.OracleClient.OracleException odbcException)
+            catch (System.Data.OracleClient.OracleException oracleException)
             {
                 // Reader errors are not classified by error code.
-                throw new StorageException(odbcException.Message, odbcException, query);
+                throw new StorageException(oracleException.Message, oracleException, query);
             }            
         }
         #endregion
