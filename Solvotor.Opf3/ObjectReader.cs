@@ -13,7 +13,7 @@ namespace Solvotor.Opf3
 	{
 		private ObjectContext _context;
 		private IDataReader _dataReader;
-		private IEnumerator<T> _objects;
+		private IEnumerator<T> _enumerator;
 		private T _current;
 
 		/// <summary>
@@ -41,7 +41,7 @@ namespace Solvotor.Opf3
 			if (objects == null)
 				throw new ArgumentNullException("objects");
 
-			this._objects = objects.GetEnumerator();
+			this._enumerator = objects.GetEnumerator();
 		}
 
 		/// <summary>
@@ -57,12 +57,12 @@ namespace Solvotor.Opf3
 
 		public bool Read()
 		{
-			if (this._objects != null)
+			if (this._enumerator != null)
 			{
-				if (!this._objects.MoveNext())
+				if (!this._enumerator.MoveNext())
 					return false;
 
-				this._current = this._objects.Current;
+				this._current = this._enumerator.Current;
 				ObjectInfo oi = this._context.GetObjectInfo(this._current);
 				if (oi.ObjectState == ObjectStates.None)
 				{

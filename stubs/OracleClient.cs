@@ -172,22 +172,22 @@ namespace System.Data.OracleClient
 			}
 
 			// Within one statement every NEXTVAL of the same sequence gives the same value, as in Oracle.
-			var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+			var parameterNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			sql = NextVal.Replace(sql, match =>
 			{
 				string name = match.Groups[1].Value;
-				string value;
-				if (!values.TryGetValue(name, out value))
+				string parameterName;
+				if (!parameterNames.TryGetValue(name, out parameterName))
 				{
 					RunHelper(target, EnsureSequenceTable);
 					object next = RunHelper(target, "UPDATE " + SequenceTable + " SET value = value + increment WHERE name = $name RETURNING value", name);
 					if (next == null)
 						throw new OracleException(2289, "sequence does not exist", null);
-					value = "$nextval" + values.Count;
-					target.Parameters.AddWithValue(value, next);
-					values[name] = value;
+					parameterName = "$nextval" + parameterNames.Count;
+					target.Parameters.AddWithValue(parameterName, next);
+					parameterNames[name] = parameterName;
 				}
-				return value;
+				return parameterName;
 			});
 
 			m = ReturningInto.Match(sql);

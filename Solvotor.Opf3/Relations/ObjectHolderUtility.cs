@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Solvotor.Opf3.Mapping;
 using Solvotor.Opf3.Query;

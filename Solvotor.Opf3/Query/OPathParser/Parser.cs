@@ -12,7 +12,7 @@ namespace Solvotor.Opf3.Query.OPathParser
 	/// </summary>
 	internal sealed class Parser
 	{
-		private static readonly Regex _tokens = new Regex(
+		private static readonly Regex _tokenPattern = new Regex(
 			@"\s*(?:(?<p>\{\d+\})|(?<c><>|<=|>=|!=|=|<|>)|(?<w>[A-Za-z_][A-Za-z0-9_]*)|(?<o>\S))", RegexOptions.Compiled);
 
 		private readonly string _oPath;
@@ -27,7 +27,7 @@ namespace Solvotor.Opf3.Query.OPathParser
 			this._parameters = parameters;
 			this._mapping = TypeMapping.GetTypeMapping(type);
 
-			foreach (Match match in _tokens.Matches(oPath))
+			foreach (Match match in _tokenPattern.Matches(oPath))
 			{
 				string text = match.Value.Trim();
 				this._tokenList.Add(new KeyValuePair<TokenKinds, string>(GetKind(match, text), text));

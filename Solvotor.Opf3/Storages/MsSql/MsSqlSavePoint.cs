@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace Solvotor.Opf3.Storages.MsSql
